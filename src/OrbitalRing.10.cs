@@ -149,7 +149,7 @@ namespace ResonanceCore
             }
 
             // 圆柱管：中心线 from→to，半径 radius，周向分段 = seg
-            public void Tube(int mat, Vector3 from, Vector3 to, float radius, int seg)
+            public void Tube(int mat, Vector3 from, Vector3 to, float radius, int seg = 6)
             {
                 Vector3 dir = (to - from);
                 if (dir.sqrMagnitude < 1e-8f) return;

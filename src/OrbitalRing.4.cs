@@ -130,8 +130,8 @@ namespace ResonanceCore
             }
             // The sphere cap sits at domeX + 0.46B, and the antenna tube starts at the sphere's
             // centre and reaches 1.55B above the shaft top.
-            hullB.Sphere(1, At(domeX + B * 0.46f, 0f, 0f), B * 0.09f, segU: 4, segV: 8);
-            hullB.Tube(1, At(domeX + B * 0.46f, 0f, 0f), At(domeX + B * 1.55f, 0f, 0f), Mathf.Max(0.060f, B * 0.018f), segR: 5);
+            hullB.Sphere(1, At(domeX + B * 0.46f, 0f, 0f), B * 0.09f, latSeg: 4, lonSeg: 8);
+            hullB.Tube(1, At(domeX + B * 0.46f, 0f, 0f), At(domeX + B * 1.55f, 0f, 0f), Mathf.Max(0.060f, B * 0.018f), seg: 5);
             // All hull, glow and truss parts so far are combined into one mesh and one part. The
             // radar, screens and holo rings are then attached under this part.
             GameObject tc2 = MakePart(root, "data-core-" + planetId, hullB.ToMesh("resonance-core-" + planetId));
@@ -145,7 +145,7 @@ namespace ResonanceCore
             {
                 Quaternion qa = Quaternion.Euler(0f, p9 * 90f, 0f); radB.Box(2, qa * new Vector3(0f, 0f, B * 0.20f), new Vector3(B * 0.06f, B * 0.030f, B * 0.40f), qa);
             }
-            radB.Sphere(1, Vector3.zero, Mathf.Max(0.14f, B * 0.034f), segU: 4, segV: 8);
+            radB.Sphere(1, Vector3.zero, Mathf.Max(0.14f, B * 0.034f), latSeg: 4, lonSeg: 8);
             GameObject rad = new GameObject("data-radar-" + planetId);
             // The radar is placed 0.2B above the shaft top, near the top face of the dome base.
             // Its base rotation is ruRot, the same value Build stores as CoreRadarBase.
@@ -473,8 +473,8 @@ namespace ResonanceCore
             };
             // The cars start 180° apart (20° and 200°) and get opposite signs, 1 and -1. MoveCar
             // and MovePulses run once with a last argument of 0 before the entry is returned.
-            MoveCar(entry, entry.CarA, ref entry.CarAngleA, 1f, 0f);
-            MoveCar(entry, entry.CarB, ref entry.CarAngleB, -1f, 0f);
+            MoveCar(entry, entry.CarA, ref entry.CarAngleA, 1, 0f);
+            MoveCar(entry, entry.CarB, ref entry.CarAngleB, -1, 0f);
             MovePulses(entry, 0f);
             // The log shows "无" when _panelTex has not been created.
             Plugin.Log.LogInfo("轨道环已生成: 行星 " + planet.id + "（" + planet.displayName + "）半径 " + ringR.ToString("0") + " m 顶点=" + verts

@@ -17,6 +17,9 @@ internal static partial class OrbitalRing
 {
 // --- ring-construction helpers ------------------------------------------
 
+/// <summary>Submesh slots, in the order of the sharedMaterials arrays.</summary>
+private enum Layer { Hull, Glow, Truss, Solar, Beam }
+
 /// <summary>Floor band + parapets for a chunk SPAN of ring segments.</summary>
 private static void AppendBand(MeshBuilder b, float radius, float width, float thick,
                                  int segFrom, int segTo)

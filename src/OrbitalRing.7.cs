@@ -12,7 +12,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using NebulaAPI;
-using ResonanceCore.AI;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;

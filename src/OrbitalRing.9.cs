@@ -450,15 +450,15 @@ namespace ResonanceCore {
                 TorusAt(mat, UnityEngine.Vector3.zero, major, tube, yOffset, a0, a1, minorSeg, extra);
             }
             // 环心可偏移
-            public void TorusAt(int mat, UnityEngine.Vector3 center, float major, float tube, float yOffset, float a0, float a1, int minorSeg, UnityEngine.Quaternion? extra = null) {
-                var rot = extra ?? UnityEngine.Quaternion.identity;
+            public void TorusAt(int mat, UnityEngine.Vector3 center, float major, float tube, float yOffset, float a0, float a1, int segV, UnityEngine.Quaternion? normalOverride = null) {
+                var rot = normalOverride ?? UnityEngine.Quaternion.identity;
                 // Segment count scales with the swept angle at 144 per full turn (a quarter turn
                 // gives 36), and is never below 4, even for tiny arcs.
                 int majorSeg = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.CeilToInt((a1 - a0) / (UnityEngine.Mathf.PI * 2f) * 144f));
                 for (int i = 0; i < majorSeg; i++) {
                     float u0 = UnityEngine.Mathf.Lerp(a0, a1, i / (float)majorSeg), u1 = UnityEngine.Mathf.Lerp(a0, a1, (i + 1) / (float)majorSeg);
-                    for (int j = 0; j < minorSeg; j++) {
-                        float v0 = j * UnityEngine.Mathf.PI * 2f / minorSeg, v1 = (j + 1) * UnityEngine.Mathf.PI * 2f / minorSeg;
+                    for (int j = 0; j < segV; j++) {
+                        float v0 = j * UnityEngine.Mathf.PI * 2f / segV, v1 = (j + 1) * UnityEngine.Mathf.PI * 2f / segV;
                         var p00 = center + TorusP(major, tube, u0, v0, yOffset, rot); var p10 = center + TorusP(major, tube, u1, v0, yOffset, rot);
                         var p11 = center + TorusP(major, tube, u1, v1, yOffset, rot); var p01 = center + TorusP(major, tube, u0, v1, yOffset, rot);
                         var n00 = TorusN(u0, v0, rot); var n10 = TorusN(u1, v0, rot); var n11 = TorusN(u1, v1, rot); var n01 = TorusN(u0, v1, rot);

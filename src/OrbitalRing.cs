@@ -147,7 +147,7 @@ namespace ResonanceCore
         {
             // A missing config entry counts as shown.
             bool show = Plugin.ShowRing == null || Plugin.ShowRing.Value;
-            var all = CoreLogic.All;
+            var all = new System.Collections.Generic.List<CoreInfo>(CoreLogic.All);
             for (int i = 0; i < all.Count; i++)
             {
                 CoreInfo info = all[i];

@@ -173,7 +173,7 @@ namespace ResonanceCore
 
     internal static class Patch_EscapeClose
     {
-        private static void Postfix()
+        internal static void Postfix()
         {
             try
             {
@@ -194,7 +194,7 @@ namespace ResonanceCore
     {
         public const string Target = "CreateEntityDisplayComponents";
 
-        private static bool Prefix(PlanetFactory __instance, int entityId)
+        internal static bool Prefix(PlanetFactory __instance, int entityId)
         {
             // A false return from a Harmony prefix skips the original, so the entities
             // SpaceStation wants hidden get no display components. If the check throws, the
@@ -210,7 +210,7 @@ namespace ResonanceCore
 
     internal static class Patch_HubStationTitle
     {
-        private static void Postfix(UIStationWindow __instance)
+        internal static void Postfix(UIStationWindow __instance)
         {
             try
             {
@@ -232,7 +232,7 @@ namespace ResonanceCore
 
     internal static class Patch_HubStationPowerUI
     {
-        private static void Postfix(UIStationWindow __instance)
+        internal static void Postfix(UIStationWindow __instance)
         {
             try
             {

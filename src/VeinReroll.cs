@@ -20,6 +20,8 @@ namespace ResonanceCore
     ///   ①矿脉反馈门槛，见 CoreLogic.AllowedAtTier；
     ///   ②重构抽签权重——高档位更容易出稀有矿脉。
     /// </summary>
+    internal enum VeinRarity { Common, Rare, Epic, Oil }
+
     internal static class VeinReroll
     {
         /// <summary>
