@@ -82,11 +82,15 @@ public static class Program
         return false;
     }
 
+    /// <summary>The visible texts of the open windows, each as "[name] text".</summary>
+    public static System.Collections.Generic.List<string> Screen() =>
+        Scene.All().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Text>())
+            .Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => "[" + t.gameObject.name + "] " + t.text.Replace("\n", " | ")).ToList();
+
     /// <summary>Prints the visible texts of the open windows, then the world's state.</summary>
     public static void Show()
     {
-        foreach (var t in Scene.All().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Text>()))
-            if (t.enabled && !string.IsNullOrWhiteSpace(t.text)) Console.WriteLine("  [" + t.gameObject.name + "] " + t.text.Replace("\n", " | "));
+        foreach (var line in Screen()) Console.WriteLine("  " + line);
         var f = GameMain.data.factories[0];
         var veins = string.Join(" ", Enumerable.Range(1, f.veinCursor - 1).Where(i => f.veinPool[i].id == i).Select(i => f.veinPool[i].type + ":" + f.veinPool[i].amount));
         Console.WriteLine($"  world: veins {veins}; planet 1 rotation {GameMain.galaxy.PlanetById(1).rotationPeriod:0}s; player at {GameMain.mainPlayer.position.magnitude:0.0} m");

@@ -20,8 +20,15 @@ public abstract class HostTest : IDisposable
         C.SugarItems[0] = 6006;
         World.Build();
         lock (ManualLogSource.Lines) ManualLogSource.Lines.Clear();
-        return World.StartPlugin(ConfigDir);
+        var plugin = World.StartPlugin(ConfigDir);
+        plugin.IntoOtherSave();   // a new game: nothing of an earlier test's cores
+        return plugin;
     }
+
+    /// <summary>Runs host commands, one a line.</summary>
+    protected static void Run(params string[] lines) { foreach (var l in lines) Program.Run(l); }
+
+    protected static string Screen(string name) => Program.Screen().FirstOrDefault(l => l.StartsWith("[" + name + "]")) ?? "";
 
     protected static string[] Log() { lock (ManualLogSource.Lines) return ManualLogSource.Lines.ToArray(); }
 
