@@ -22,7 +22,7 @@ public class CoreWindowTests : HostTest
     public void Window_shows_the_worlds_counts_and_closes_by_its_x()
     {
         Start();
-        Run("give 6006 1234", "planet 1", "frames 1", "click 矿物再生", "frames 2");
+        Run("give 6006 1234", "planet 1", "frames 1", "click 矿物再生", "frames 4");   // the window redraws every third frame
         Assert.Contains("4 个发生器", Screen("shieldVal"));
         Assert.Equal("[poolA2] 1,234", Screen("poolA2"));
         Assert.Contains("本星物流站 1 座（星际 1 座）", Screen("hold"));
@@ -51,7 +51,7 @@ public class CoreWindowTests : HostTest
     {
         Start();
         GameMain.data.gameDesc.isInfiniteResource = true;
-        Run("planet 1", "frames 2", "click 矿物再生", "frames 2");
+        Run("planet 1", "frames 2", "click 矿物再生", "frames 4");
         Assert.Equal("[state] 功能已禁用 · 本档无限资源", Screen("state"));
     }
 }
