@@ -17,7 +17,7 @@ public static class World
     {
         foreach (var g in Scene.All().Where(g => g.transform.parent == null).ToList()) Object.Destroy(g);
         AddItem(6006, "宇宙矩阵"); AddItem(1122, "反物质燃料棒"); AddItem(1208, "临界光子"); AddItem(5201, "黑雾矩阵");
-        AddItem(5203, "重组式光子"); AddItem(1125, "框架材料"); AddItem(5202, "硅基神经元"); AddItem(5204, "物质重组器"); AddItem(5205, "负熵奇点");
+        AddItem(5203, "物质重组器"); AddItem(1125, "框架材料"); AddItem(5202, "硅基神经元"); AddItem(5204, "负熵奇点"); AddItem(5205, "核心素");
         var station = AddItem(2104, "星际物流运输站");
         station.IsEntity = true; station.prefabDesc.isStation = station.prefabDesc.isStellarStation = true;
         LDB.themes.Add(1, new ThemeProto());
