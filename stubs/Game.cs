@@ -161,12 +161,15 @@ public class PlanetFactory
     public PowerSystem powerSystem = new PowerSystem();
     public PlanetATField planetATField = new PlanetATField();
 
+    readonly SortedSet<int> _freeVeinIds = new SortedSet<int>();
+    /// <summary>Takes the lowest id freed by RemoveVeinWithComponents before growing the cursor.</summary>
     public int AddVeinData(VeinData v)
     {
+        if (_freeVeinIds.Count > 0) { v.id = _freeVeinIds.Min; _freeVeinIds.Remove(v.id); veinPool[v.id] = v; return v.id; }
         if (veinCursor >= veinPool.Length) { Array.Resize(ref veinPool, veinPool.Length * 2); Array.Resize(ref veinAnimPool, veinPool.Length); }
         v.id = veinCursor++; veinPool[v.id] = v; return v.id;
     }
-    public void RemoveVeinWithComponents(int id) => veinPool[id].SetNull();
+    public void RemoveVeinWithComponents(int id) { veinPool[id].SetNull(); _freeVeinIds.Add(id); }
     public void InitVeinGroups(int count) => veinGroups = new VeinGroup[count + 1];
     /// <summary>Each vein group's type and amount are the sums of its veins.</summary>
     public void RecalculateAllVeinGroups()

@@ -4,22 +4,6 @@ using Xunit;
 
 public class CoreLogicTests : HostTest
 {
-    static readonly string[] Materials = { "give 6006 300000", "give 1122 5000", "give 1208 90000", "give 1125 50000", "give 5202 50000", "give 5204 50000", "give 5205 50000" };
-
-    static void OpenWindow() => Run("planet 1", "frames 1", "click 矿物再生", "frames 1");
-
-    static CoreInfo Core => CoreLogic.All.Single(c => c.PlanetId == 1);
-
-    static VeinData Vein(int id) => GameMain.data.factories[0].veinPool[id];
-
-    void StartRunning()
-    {
-        Start();
-        Run(Materials);
-        OpenWindow();
-        Run("click 2x", "click 投入材料", "click 开启时空场");
-    }
-
     [Fact]
     public void Tier_choice_is_free_before_ignition_and_a_paid_upgrade_needs_the_matrix()
     {

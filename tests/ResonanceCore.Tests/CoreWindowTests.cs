@@ -34,14 +34,19 @@ public class CoreWindowTests : HostTest
     }
 
     [Fact]
-    public void Escape_closes_the_window_only_when_open_and_not_under_a_message_box()
+    public void Escape_closes_one_layer_at_a_time_and_nothing_under_a_message_box()
     {
         Start();
-        Run("planet 1", "frames 1", "click 矿物再生", "frames 1");
+        OpenWindow();
+        Run("click 打开抽奖", "frames 1");
+        Assert.True(RerollWindow.IsOpen);
         UIMessageBox.activeCount = 1;
         Run("key esc");
-        Assert.True(CoreWindow.IsOpen);
+        Assert.True(RerollWindow.IsOpen);
         UIMessageBox.activeCount = 0;
+        Run("key esc");
+        Assert.False(RerollWindow.IsOpen);
+        Assert.True(CoreWindow.IsOpen);
         Run("key esc");
         Assert.False(CoreWindow.IsOpen);
     }

@@ -32,6 +32,22 @@ public abstract class HostTest : IDisposable
 
     protected static string[] Log() { lock (ManualLogSource.Lines) return ManualLogSource.Lines.ToArray(); }
 
+    protected static readonly string[] Materials = { "give 6006 300000", "give 1122 5000", "give 1208 90000", "give 1125 50000", "give 5202 50000", "give 5204 50000", "give 5205 50000" };
+
+    protected static void OpenWindow() => Run("planet 1", "frames 1", "click 矿物再生", "frames 1");
+
+    private protected static CoreInfo Core => CoreLogic.All.Single(c => c.PlanetId == 1);
+
+    protected static VeinData Vein(int id) => GameMain.data.factories[0].veinPool[id];
+
+    protected void StartRunning()
+    {
+        Start();
+        Run(Materials);
+        OpenWindow();
+        Run("click 2x", "click 投入材料", "click 开启时空场");
+    }
+
     public void Dispose()
     {
         if (World.Plugin != null) UnityEngine.Object.Destroy(World.Plugin.gameObject);
