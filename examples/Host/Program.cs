@@ -87,6 +87,8 @@ public static class Program
         Scene.All().Where(g => g.activeInHierarchy).SelectMany(g => g.GetComponents<Text>())
             .Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => "[" + t.gameObject.name + "] " + t.text.Replace("\n", " | ")).ToList();
 
+    static int Descendants(Transform t) => Enumerable.Range(0, t.childCount).Sum(i => 1 + Descendants(t.GetChild(i)));
+
     /// <summary>Prints the visible texts of the open windows, then the world's state.</summary>
     public static void Show()
     {
@@ -94,5 +96,7 @@ public static class Program
         var f = GameMain.data.factories[0];
         var veins = string.Join(" ", Enumerable.Range(1, f.veinCursor - 1).Where(i => f.veinPool[i].id == i).Select(i => f.veinPool[i].type + ":" + f.veinPool[i].amount));
         Console.WriteLine($"  world: veins {veins}; planet 1 rotation {GameMain.galaxy.PlanetById(1).rotationPeriod:0}s; player at {GameMain.mainPlayer.position.magnitude:0.0} m");
+        var fx = Scene.All().Where(g => g.name.StartsWith("resonance-orbit-") || g.name.StartsWith("resonance-veil-")).Select(g => $"{g.name} ({Descendants(g.transform)} objects{(g.activeSelf ? "" : ", hidden")})");
+        Console.WriteLine("  objects: " + string.Join(", ", fx));
     }
 }
