@@ -26,7 +26,7 @@ public static class World
         GameMain.data = data; GameMain.gameTime = 0; GameMain.sandboxToolsEnabled = false;
         var star = new StarData { id = 1 };
         data.localStar = star;
-        var p1 = new PlanetData { id = 1, theme = 1, displayName = "地球", star = star, realRadius = 200f, rotationPeriod = 3600, physics = new PlanetPhysics(), factoryLoaded = true, gameObject = new GameObject("planet-1") };
+        var p1 = new PlanetData { id = 1, theme = 1, displayName = "地球", star = star, realRadius = 200f, rotationPeriod = 3600, physics = new PlanetPhysics(), aux = new PlanetAuxData(), factoryLoaded = true, gameObject = new GameObject("planet-1") };
         var p2 = new PlanetData { id = 2, theme = 1, displayName = "冰原星", star = star, realRadius = 180f, rotationPeriod = 5400, gameObject = new GameObject("planet-2") };
         data.galaxy.planets.Add(p1); data.galaxy.planets.Add(p2);
         data.localPlanet = p1;
