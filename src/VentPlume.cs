@@ -42,20 +42,10 @@ namespace ResonanceCore
                 _from = new Vector3[n];
                 for (int i = 0; i < n; i++)
                 {
-                    GameObject go = new GameObject("plume-blob-" + i);
-                    go.layer = _root.layer;
-                    go.transform.SetParent(_root.transform, false);
-                    go.AddComponent<MeshFilter>().sharedMesh = _mesh;
                     Material m = new Material(PlumeMat()) { name = "resonance-plume-blob-" + planetId };
                     m.renderQueue = PlumeMat().renderQueue;
                     if (m.HasProperty("_MainTex")) m.SetTexture("_MainTex", blobTex);
-                    MeshRenderer mr = go.AddComponent<MeshRenderer>();
-                    mr.sharedMaterial = m;
-                    mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    mr.receiveShadows = false;
-                    mr.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
-                    mr.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
-                    _blobs[i] = go.transform;
+                    _blobs[i] = MakePart(_root.transform, "plume-blob-" + i, _mesh, new[] { m }).transform;
                     _mats[i] = m;
                     _from[i] = ventPos[i / BlobsPerVent];
                 }

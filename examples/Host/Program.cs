@@ -59,6 +59,11 @@ public static class Program
                 using (var r = new BinaryReader(File.OpenRead(arg))) World.Plugin.Import(r);
                 Console.WriteLine("loaded " + arg);
                 break;
+            case "mp":
+                var mp = arg.Split(' ');
+                if (mp[0] == "host") NebulaAPI.LocalSession.Host(int.Parse(mp[1]), World.Plugin);
+                else Console.WriteLine(NebulaAPI.LocalSession.Join(int.Parse(mp[1]), "player-" + Environment.ProcessId, World.Plugin) ?? "joined");
+                break;
             case "newgame": World.Plugin.IntoOtherSave(); break;
             case "quit":
                 UnityEngine.Object.Destroy(World.Plugin.gameObject);

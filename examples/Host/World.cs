@@ -110,6 +110,7 @@ public static class World
     /// <summary>One game frame: behaviours' Update, the logic tick, open windows and input.</summary>
     public static void Frame()
     {
+        NebulaAPI.LocalSession.Current?.Pump();
         Scene.Frame(1f / 60f);
         Logic.LogicFrame();
         UI.planetDetail._Update();

@@ -50,6 +50,7 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
+        NebulaAPI.LocalSession.Current?.Close();
         if (World.Plugin != null) UnityEngine.Object.Destroy(World.Plugin.gameObject);
         World.Plugin = null;
         try { Directory.Delete(ConfigDir, true); } catch { }
