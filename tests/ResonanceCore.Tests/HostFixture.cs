@@ -30,6 +30,9 @@ public abstract class HostTest : IDisposable
 
     protected static string Screen(string name) => Program.Screen().FirstOrDefault(l => l.StartsWith("[" + name + "]")) ?? "";
 
+    /// <summary>The vein names on the reroll window's capsules, empty ones left out.</summary>
+    protected static string[] ShownVeins() => Program.Screen().Where(l => l.StartsWith("[bn")).Select(l => l.Substring(l.IndexOf(']') + 2)).Where(n => n != "?").ToArray();
+
     protected static string[] Log() { lock (ManualLogSource.Lines) return ManualLogSource.Lines.ToArray(); }
 
     protected static readonly string[] Materials = { "give 6006 300000", "give 1122 5000", "give 1208 90000", "give 1125 50000", "give 5202 50000", "give 5204 50000", "give 5205 50000" };

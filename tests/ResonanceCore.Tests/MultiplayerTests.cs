@@ -99,9 +99,8 @@ public class MultiplayerTests : HostTest
         Assert.True(Program.Click("抽取"));
         WaitFor(() => host.Has("[重构] 抽签") && Shows("确认重构（"), host);
         string draw = host.Last("[重构] 抽签");
-        var shown = Program.Screen().Where(l => l.StartsWith("[bn") && !l.EndsWith("?")).ToList();
-        Assert.NotEmpty(shown);
-        Assert.All(shown, l => Assert.Contains(l.Substring(l.IndexOf(']') + 2), draw));
+        Assert.NotEmpty(ShownVeins());
+        Assert.All(ShownVeins(), name => Assert.Contains(name, draw));
         Assert.Equal(10000, CoreLogic.RerollItemHave(GameMain.data.factories[0], 5201));   // paid on the host
 
         Assert.True(Program.Click("确认重构"));

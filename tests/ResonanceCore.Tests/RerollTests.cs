@@ -8,8 +8,6 @@ public class RerollTests : HostTest
 
     static long Have(int item) => CoreLogic.RerollItemHave(Factory, item);
 
-    static string[] ShownVeins() => Program.Screen().Where(l => l.StartsWith("[bn")).Select(l => l.Substring(l.IndexOf(']') + 2)).Where(n => n != "?").ToArray();
-
     void OpenRunning(long fog, long recombiners)
     {
         StartRunning();
