@@ -9,7 +9,7 @@ public class CoreLogicTests : HostTest
     {
         StartRunning();
         Assert.Equal(2, Core.DesiredTier);
-        Assert.False(CoreLogic.TrySetTier(GameMain.data.factories[0], Core, 6, out string reason));
+        Assert.False(CoreLogic.TrySetTier(Factory, Core, 6, out string reason));
         Assert.Contains("白糖", reason);
         Assert.Equal(2, Core.DesiredTier);
     }
@@ -23,7 +23,7 @@ public class CoreLogicTests : HostTest
         Run("click 投入材料", "frames 4");
         Assert.StartsWith("[poolR0] 2,000 /", Screen("poolR0"));
         Assert.StartsWith("[poolR1] 50,000 /", Screen("poolR1"));
-        Assert.Equal(0, CoreLogic.CountOn(GameMain.data.factories[0], 1122));
+        Assert.Equal(0, CoreLogic.CountOn(Factory, 1122));
     }
 
     [Fact]
@@ -31,12 +31,12 @@ public class CoreLogicTests : HostTest
     {
         StartRunning();
         Run("frames 9000");
-        var station = GameMain.data.factories[0].transport.stationPool[1];
+        var station = Factory.transport.stationPool[1];
         station.storage[0].count = 300;
         Core.ResAm = 0;
-        long inStorage = CoreLogic.CountOn(GameMain.data.factories[0], 1122);
+        long inStorage = CoreLogic.CountOn(Factory, 1122);
         Run("frames 70");
-        Assert.Equal(0, CoreLogic.CountOn(GameMain.data.factories[0], 1122));
+        Assert.Equal(0, CoreLogic.CountOn(Factory, 1122));
         Assert.Equal(0, station.storage[0].count);
         Assert.True(Core.ResAm > inStorage);
     }
@@ -47,10 +47,10 @@ public class CoreLogicTests : HostTest
         StartRunning();
         Run("frames 4");
         Assert.Contains("阶段 1/4", Screen("state"));
-        long fuelAtStart = Core.ResAm + CoreLogic.CountOn(GameMain.data.factories[0], 1122);
+        long fuelAtStart = Core.ResAm + CoreLogic.CountOn(Factory, 1122);
         Run("frames 9000");
         Assert.Contains("阶段 4/4", Screen("phase"));
-        Assert.True(Core.ResAm + CoreLogic.CountOn(GameMain.data.factories[0], 1122) < fuelAtStart);
+        Assert.True(Core.ResAm + CoreLogic.CountOn(Factory, 1122) < fuelAtStart);
         Assert.True(Vein(9).amount > 120);
         Assert.Equal(1800, GameMain.galaxy.PlanetById(1).rotationPeriod, 0);
         Run("click 停机", "frames 2");
@@ -64,7 +64,7 @@ public class CoreLogicTests : HostTest
     public void Ignition_is_refused_without_a_closed_shield_unless_the_gate_is_skipped()
     {
         Start();
-        GameMain.data.factories[0].planetATField.generatorCount = 0;
+        Factory.planetATField.generatorCount = 0;
         Run(Materials);
         OpenWindow();
         Run("click 投入材料");

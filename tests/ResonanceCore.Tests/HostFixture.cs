@@ -41,7 +41,12 @@ public abstract class HostTest : IDisposable
 
     private protected static CoreInfo Core => CoreLogic.All.Single(c => c.PlanetId == 1);
 
-    protected static VeinData Vein(int id) => GameMain.data.factories[0].veinPool[id];
+    protected static PlanetFactory Factory => GameMain.data.factories[0];
+
+    protected static VeinData Vein(int id) => Factory.veinPool[id];
+
+    /// <summary>The scene object of that name (ring, veil), or null.</summary>
+    protected static UnityEngine.GameObject Find(string name) => UnityEngine.Scene.All().FirstOrDefault(g => g.name == name);
 
     protected void StartRunning()
     {

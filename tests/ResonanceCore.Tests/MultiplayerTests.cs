@@ -101,7 +101,7 @@ public class MultiplayerTests : HostTest
         string draw = host.Last("[重构] 抽签");
         Assert.NotEmpty(ShownVeins());
         Assert.All(ShownVeins(), name => Assert.Contains(name, draw));
-        Assert.Equal(10000, CoreLogic.RerollItemHave(GameMain.data.factories[0], 5201));   // paid on the host
+        Assert.Equal(10000, CoreLogic.RerollItemHave(Factory, 5201));   // paid on the host
 
         Assert.True(Program.Click("确认重构"));
         WaitFor(() => Shows("已落地"), host);

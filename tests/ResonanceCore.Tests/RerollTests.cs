@@ -4,8 +4,6 @@ using Xunit;
 
 public class RerollTests : HostTest
 {
-    static PlanetFactory Factory => GameMain.data.factories[0];
-
     static long Have(int item) => CoreLogic.RerollItemHave(Factory, item);
 
     void OpenRunning(long fog, long recombiners)

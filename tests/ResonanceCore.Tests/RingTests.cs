@@ -5,8 +5,6 @@ using Xunit;
 
 public class RingTests : HostTest
 {
-    static GameObject Find(string name) => UnityEngine.Scene.All().FirstOrDefault(g => g.name == name);
-
     static Vector3[] Blobs() => UnityEngine.Scene.All().Where(g => g.name.StartsWith("plume-blob-")).Select(g => g.transform.localPosition).ToArray();
 
     [Fact]

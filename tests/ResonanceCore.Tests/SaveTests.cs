@@ -8,8 +8,6 @@ public class SaveTests : HostTest
 {
     string SaveFile => Path.Combine(ConfigDir, "s.bin");
 
-    static bool Has(string name) => UnityEngine.Scene.All().Any(g => g.name == name);
-
     static void Load(Action<BinaryWriter> write)
     {
         var ms = new MemoryStream();
@@ -28,7 +26,7 @@ public class SaveTests : HostTest
         Run("save " + SaveFile, "newgame", "frames 4");
         Assert.False(Core.Ignited);
         Assert.Equal(0, Core.ResAm);
-        Assert.False(Has("resonance-orbit-1"));
+        Assert.Null(Find("resonance-orbit-1"));
         Assert.Contains("未点火", Screen("phase"));
         Run("load " + SaveFile, "frames 4");
         Assert.Equal(tier, Screen("tier"));

@@ -3,8 +3,6 @@ using Xunit;
 
 public class StationTests : HostTest
 {
-    static PlanetFactory Factory => GameMain.data.factories[0];
-
     static StationComponent Hub => Factory.transport.stationPool[Core.StationId];
 
     void RunUntilStable()
