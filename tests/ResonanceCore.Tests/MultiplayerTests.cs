@@ -82,8 +82,7 @@ public class MultiplayerTests : HostTest
         Assert.False(CoreLogic.Ensure(1).Ignited);
 
         Run("click 2x", "click 投入材料", "click 开启时空场");
-        WaitFor(() => CoreLogic.Ensure(1).Ignited && Shows("阶段 1/4"), host);
-        Assert.True(host.Has("房主处理操作 行星 1 kind=3 成功"));
+        WaitFor(() => CoreLogic.Ensure(1).Ignited && Shows("阶段 1/4") && host.Has("房主处理操作 行星 1 kind=3 成功"), host);
         Assert.True(CoreLogic.Ensure(1).ResAm > 0);   // nothing was given here: the reserve is the host's
         WaitFor(() => Vein(9).amount > 120, host);
     }
@@ -104,8 +103,7 @@ public class MultiplayerTests : HostTest
         Assert.Equal(10000, CoreLogic.RerollItemHave(Factory, 5201));   // paid on the host
 
         Assert.True(Program.Click("确认重构"));
-        WaitFor(() => Shows("已落地"), host);
-        Assert.True(host.Has("[重构] 行星 1 完成"));
+        WaitFor(() => Shows("已落地") && host.Has("[重构] 行星 1 完成"), host);
         Assert.Equal(1, CoreLogic.Ensure(1).RerollCount);
     }
 }
