@@ -64,7 +64,16 @@ public static class Program
                 if (mp[0] == "host") NebulaAPI.LocalSession.Host(int.Parse(mp[1]), World.Plugin);
                 else Console.WriteLine(NebulaAPI.LocalSession.Join(int.Parse(mp[1]), "player-" + Environment.ProcessId, World.Plugin) ?? "joined");
                 break;
-            case "newgame": World.Plugin.IntoOtherSave(); break;
+            case "newgame":
+                // The new-game screen's settings: words sandbox, infinite and multiplier N; none is a normal 1x save.
+                var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var desc = GameMain.data.gameDesc;
+                desc.isSandboxMode = words.Contains("sandbox");
+                desc.isInfiniteResource = words.Contains("infinite");
+                int mult = Array.IndexOf(words, "multiplier");
+                desc.resourceMultiplier = mult >= 0 ? float.Parse(words[mult + 1], System.Globalization.CultureInfo.InvariantCulture) : 1f;
+                World.Plugin.IntoOtherSave();
+                break;
             case "quit":
                 UnityEngine.Object.Destroy(World.Plugin.gameObject);
                 Console.WriteLine("methods still patched: " + Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Count > 0));

@@ -88,34 +88,48 @@ public class CoreLogicTests : HostTest
     }
 
     [Fact]
-    public void Fill_all_is_refused_outside_sandbox_and_fills_the_pools_in_one()
+    public void Fill_all_is_refused_outside_sandbox_and_in_sandbox_fills_the_pools_for_ignition_without_ring_materials()
     {
         Start();
         OpenWindow();
         Assert.Equal(0, CoreLogic.FillAll(Core, out string detail));
         Assert.Contains("沙盒", detail);
-        GameMain.sandboxToolsEnabled = true;
-        try
-        {
-            Assert.True(CoreLogic.FillAll(Core, out detail) > 0, detail);
-            Assert.True(Core.ResAm > 0);
-        }
-        finally { GameMain.sandboxToolsEnabled = false; }
+        Run("newgame sandbox");
+        OpenWindow();
+        Run("click 填满", "click 开启时空场", "frames 2");
+        Assert.True(Core.ResAm > 0);
+        Assert.True(Core.Ignited);
     }
 
     [Fact]
     public void Infinite_resource_save_refuses_ignition_unless_enabled_for_debugging()
     {
         Start();
+        Run("newgame infinite");
         Run(Materials);
-        GameMain.data.gameDesc.isInfiniteResource = true;
         OpenWindow();
         Run("click 投入材料");
         Assert.True(CoreLogic.FeatureDisabled);
         Assert.False(CoreLogic.TryIgnite(Core, out string reason));
         Assert.Equal(CoreLogic.DisabledReason, reason);
+        Assert.Equal(300000, Factory.factoryStorage.storagePool[1].grids.Where(g => g.itemId == 6006).Sum(g => g.count));
         Plugin.EnableOnInfiniteResource.Value = true;
         try { Assert.False(CoreLogic.FeatureDisabled); }
         finally { Plugin.EnableOnInfiniteResource.Value = false; }
+    }
+
+    [Fact]
+    public void A_new_save_resolves_its_own_multiplier_and_the_costs_scale_with_it_except_in_sandbox()
+    {
+        Start();
+        Run("newgame multiplier 3");
+        OpenWindow();
+        Assert.Equal(3f, CoreLogic.SaveMultiplier);
+        Assert.Equal("[ringNum0] 0/3.5万", Screen("ringNum0"));
+        Run("newgame");
+        OpenWindow();
+        Assert.Equal("[ringNum0] 0/4.3万", Screen("ringNum0"));
+        Run("newgame sandbox multiplier 3");
+        Assert.Equal(1f, CoreLogic.SaveMultiplier);
     }
 }

@@ -55,8 +55,9 @@ public class CoreWindowTests : HostTest
     public void Infinite_resource_save_disables_the_button_and_shows_the_reason()
     {
         Start();
-        GameMain.data.gameDesc.isInfiniteResource = true;
-        Run("planet 1", "frames 2", "click 矿物再生", "frames 4");
+        Run("newgame infinite", "planet 1", "frames 2");
+        Assert.Contains(Program.Screen(), l => l.Contains("本档无限资源 · 已禁用"));
+        Run("click 矿物再生", "frames 4");
         Assert.Equal("[state] 功能已禁用 · 本档无限资源", Screen("state"));
     }
 }
