@@ -112,7 +112,7 @@ public class CoreLogicTests : HostTest
         Assert.True(CoreLogic.FeatureDisabled);
         Assert.False(CoreLogic.TryIgnite(Core, out string reason));
         Assert.Equal(CoreLogic.DisabledReason, reason);
-        Assert.Equal(300000, Factory.factoryStorage.storagePool[1].grids.Where(g => g.itemId == 6006).Sum(g => g.count));
+        Assert.Equal(300000, CoreLogic.CountOn(Factory, 6006));
         Plugin.EnableOnInfiniteResource.Value = true;
         try { Assert.False(CoreLogic.FeatureDisabled); }
         finally { Plugin.EnableOnInfiniteResource.Value = false; }

@@ -6,6 +6,8 @@ public class RerollTests : HostTest
 {
     static long Have(int item) => CoreLogic.RerollItemHave(Factory, item);
 
+    static VeinData[] Veins() => Factory.veinPool.Take(Factory.veinCursor).Where(v => v.id > 0).ToArray();
+
     void OpenRunning(long fog, long recombiners)
     {
         StartRunning();
@@ -41,11 +43,11 @@ public class RerollTests : HostTest
         Assert.True(Program.Click("确认重构"));
         Assert.Equal(500, Have(5203));
         Assert.Equal(1, Core.RerollCount);
-        var veins = Factory.veinPool.Take(Factory.veinCursor).Where(v => v.id > 0).ToArray();
+        var veins = Veins();
         Assert.Equal(shown.OrderBy(n => n), veins.Select(v => CoreLogic.VeinName(v.type)).Distinct().OrderBy(n => n));
         long before = veins.Sum(v => (long)v.amount);
         Run("frames 600");
-        Assert.True(Factory.veinPool.Take(Factory.veinCursor).Where(v => v.id > 0).Sum(v => (long)v.amount) > before);
+        Assert.True(Veins().Sum(v => (long)v.amount) > before);
         Assert.Contains("正在生长", Screen("growText"));
     }
 
