@@ -3,8 +3,9 @@
  * hub ring with spires and gates. Each builder fills a fresh MeshBuilder, turns it into a mesh
  * with ToMesh, wraps it with MakePart under root, adds BoxCollider children on the part's layer,
  * and logs its size. BuildDeck and BuildPlaza compute the same plaza size from bandW, so the
- * deck's rail gap stays matched to the plaza's width. BuildHubTower's center, rotation and size
- * parameters have the same types and meaning as BuildPlaza's out values.
+ * deck's rail gap stays matched to the plaza's width. BuildHubTower's rotation and size parameters
+ * have the same meaning as BuildPlaza's out values; its center is BuildPlaza's, lifted by half the
+ * slab to the slab's top face.
  */
 using UnityEngine;
 
@@ -355,8 +356,8 @@ namespace ResonanceCore
         }
 
         /// <summary>
-        /// Geometry is built around the origin and then placed by setting the tower's transform to
-        /// center and rot. The offsets inside the mesh are also multiplied by rot.
+        /// Geometry is built around the origin with every offset multiplied by rot, then placed by
+        /// setting the tower's position to center; the tower itself is not turned again.
         /// </summary>
         private static GameObject BuildHubTower(Transform root, Vector3 center, Quaternion rot, float plazaSize, int planetId)
         {
@@ -459,7 +460,7 @@ namespace ResonanceCore
 
             GameObject tower = MakePart(root, "hub-tower-" + planetId, mb.ToMesh("resonance-hub-" + planetId));
             tower.transform.localPosition = center;
-            tower.transform.localRotation = rot;
+            tower.transform.localRotation = Quaternion.identity;
             tower.transform.localScale = Vector3.one;
 
             GameObject colRoot = new GameObject("hub-col-" + planetId);

@@ -221,7 +221,7 @@ namespace ResonanceCore
                 parts.Sphere(1, pad + rot * (Vector3.forward * 0.24f), 0.15f, 3, 6);
                 for (int j = 0; j < 4; j++) {
                     float postAngle = angle + 45f + j * 90f;
-                    parts.Box(2, Rim(postAngle, padR + 1.78f) + rot * (Vector3.forward * 0.45f),
+                    parts.Box(2, pad + rot * (Dir(postAngle) * 1.78f + Vector3.forward * 0.45f),
                               new Vector3(0.2f, 0.2f, 0.9f),
                               rot * Quaternion.LookRotation(Vector3.forward, Dir(postAngle)));
                 }
@@ -239,7 +239,7 @@ namespace ResonanceCore
             // it is 0.5 or less, so the boxes are skipped. This also avoids LookRotation on a
             // near-zero vector. The end cone and ring below are drawn either way.
             if (spanLength > 0.5f) {
-                Quaternion bridgeRot = rot * Quaternion.LookRotation(span.normalized, Vector3.forward);
+                Quaternion bridgeRot = Quaternion.LookRotation(span.normalized, rot * Vector3.forward);
                 Vector3 bridgeMid = (bridgeFrom + bridgeTo) * 0.5f;
                 parts.Box(2, bridgeMid, new Vector3(0.88f, 0.24f, spanLength), bridgeRot);
                 parts.Box(1, bridgeMid + rot * (Vector3.forward * 0.13f), new Vector3(0.38f, 0.035f, spanLength * 0.92f), bridgeRot);
@@ -254,17 +254,17 @@ namespace ResonanceCore
             var obj = MakePart(root, "station-core-" + planetId,
                 parts.ToMesh("resonance-station-core-" + planetId), skin);
             obj.transform.localPosition = center;
-            obj.transform.localRotation = rot;
+            obj.transform.localRotation = Quaternion.identity;
             obj.transform.localScale = Vector3.one;
 
             // 碰撞体分部件：6 片刃翼底座 + 3 座联储塔底座。
             for (int k = 0; k < 6; k++) {
                 var lb = new GameObject("station-core-col-blade-" + planetId + "-" + k) { layer = obj.layer };
                 lb.transform.SetParent(obj.transform, false);
-                // Collider children use unrotated Circle positions because they inherit the
-                // rotation of obj. They cover only the blade and pod bases, not the tall upper
-                // geometry.
-                lb.transform.localPosition = Circle(bladeAngles[k], bladeR);
+                // The mesh already holds rot and obj is not turned, so collider children are
+                // placed with Rim and turned by rot. They cover only the blade and pod bases, not
+                // the tall upper geometry.
+                lb.transform.localPosition = Rim(bladeAngles[k], bladeR);
                 lb.transform.localRotation = rot * Quaternion.Euler(0f, 0f, bladeAngles[k]);
                 var col = lb.AddComponent<BoxCollider>();
                 col.center = new Vector3(0f, 0f, 0.64f);
@@ -273,7 +273,7 @@ namespace ResonanceCore
             for (int k = 0; k < 3; k++) {
                 var lb = new GameObject("station-core-col-pod-" + planetId + "-" + k) { layer = obj.layer };
                 lb.transform.SetParent(obj.transform, false);
-                lb.transform.localPosition = Circle(podAngles[k], podR);
+                lb.transform.localPosition = Rim(podAngles[k], podR);
                 lb.transform.localRotation = rot * Quaternion.Euler(0f, 0f, podAngles[k]);
                 var col = lb.AddComponent<BoxCollider>();
                 col.center = new Vector3(0f, 0f, 0.82f);
