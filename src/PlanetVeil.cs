@@ -351,6 +351,8 @@ namespace ResonanceCore
         {
             if (!Entries.TryGetValue(planetId, out var e)) return;
             Entries.Remove(planetId);
+            // The meshes built for this veil go with it; the materials are shared by all planets.
+            if (e.Root != null) foreach (var mf in e.Root.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.Destroy(mf.sharedMesh);
             if (e.Root != null) UnityEngine.Object.Destroy(e.Root);
         }
 
@@ -476,7 +478,7 @@ namespace ResonanceCore
         private static void UpdateBolts(Entry e, float dt, bool on)
         {
             if (e.Root == null) return;
-            // Turning bolts off resets the surge state, destroys all arcs and the glow shell, and
+            // Turning bolts off resets the surge state, destroys all arcs, hides the glow shell and
             // zeroes GlowWant.
             if (!on) { e.Surged = false; e.Surge = 0f; e.GlowWant = 0f; DestroyBolts(e); return; }
             if (!e.Surged)
@@ -784,11 +786,12 @@ namespace ResonanceCore
                 }
                 e.Arcs = null;
             }
-            // The glow shell built by Ensure is removed with the bolts.
+            // The glow shell built by Ensure is hidden with the bolts and kept, so SyncAll can show
+            // it again once the bolts come back.
             if (e.GlowGo != null)
             {
-                UnityEngine.Object.Destroy(e.GlowGo);
-                e.GlowGo = null;
+                var mr = e.GlowGo.GetComponent<MeshRenderer>();
+                if (mr != null) mr.enabled = false;
             }
             e.GlowWant = 0f;
         }

@@ -20,6 +20,18 @@ public class RingTests : HostTest
         Assert.Null(Find("resonance-veil-1"));
         Run("frames 9000");
         Assert.NotNull(Find("resonance-veil-1"));
+        // the veil came in the shield phase, bolts off; its glow shell shows once they are on
+        Assert.Contains(UnityEngine.Scene.All(), g => g.name == "glow" && g.GetComponent<MeshRenderer>()?.enabled == true);
+        // each of the station core's six landing pads has its four posts around it, 1.78 out
+        var coreMesh = Find("station-core-1").GetComponent<MeshFilter>().sharedMesh.vertices;
+        float padR = Find("station-core-col-blade-1-0").transform.localPosition.magnitude * 1.14f;   // blades at 0.2 of the plaza, pads at 0.228
+        for (int pad = 0; pad < 6; pad++)
+            for (int post = 0; post < 4; post++)
+            {
+                float p = pad * 60f * Mathf.Deg2Rad, a = (pad * 60f + 45f + post * 90f) * Mathf.Deg2Rad;
+                var top = new Vector3(Mathf.Cos(p) * padR + Mathf.Cos(a) * 1.78f, Mathf.Sin(p) * padR + Mathf.Sin(a) * 1.78f, 0.9f);
+                Assert.Contains(coreMesh, v => (v - top).magnitude < 0.2f);
+            }
         var before = Blobs();
         Assert.NotEmpty(before);
         Run("frames 10");
