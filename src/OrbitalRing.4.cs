@@ -527,8 +527,16 @@ namespace ResonanceCore
             Entries.Remove(planetId);
             if (entry.Plume != null) entry.Plume.Release();
             // Object.Destroy takes effect at the end of the frame and also removes every child
-            // under Root.
-            if (entry.Root != null) Object.Destroy(entry.Root);
+            // under Root. The meshes and materials made for this planet go with it; the getters'
+            // shared materials stay for the other planets.
+            if (entry.Root != null)
+            {
+                var shared = new HashSet<Material> { _hull, _glow, _truss, _solar, _fx, _plume, _deck, _hubHull, _hubFrame, _weldMat, _beamMat, _guideMat };
+                foreach (var mf in entry.Root.GetComponentsInChildren<MeshFilter>(true)) Object.Destroy(mf.sharedMesh);
+                foreach (var r in entry.Root.GetComponentsInChildren<Renderer>(true))
+                    foreach (var m in r.sharedMaterials) if (!shared.Contains(m)) Object.Destroy(m);
+                Object.Destroy(entry.Root);
+            }
         }
 
         private static PlanetData PlanetById(int planetId)
