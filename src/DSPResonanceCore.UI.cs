@@ -1207,7 +1207,7 @@ namespace ResonanceCore
             string shieldNote;
             // Phase decides first; only before phase 1 do standby, unloaded state and generator
             // count pick the note.
-            if (info.Phase >= 4) shieldNote = "时空膜力场 · 轨道环投射";
+            if (info.Phase >= 3) shieldNote = "时空膜力场 · 轨道环投射";
             else if (info.Phase == 2) shieldNote = "时空膜铺设中 · " + Pct(info.ShieldCover);
             else if (info.Phase == 1) shieldNote = "轨道环组装中（护盾未开始）";
             else if (info.Standby) shieldNote = "已下电（停机保基地 · 不再耗能维护护盾）";
@@ -1273,7 +1273,7 @@ namespace ResonanceCore
             // Three wordings follow: ignited, standby and idle.
             if (info.Ignited)
             {
-                SetCond(_condShield, shieldOk, info.Phase >= 4 ? "时空膜力场已闭合 100%（轨道环投射）"
+                SetCond(_condShield, shieldOk, info.Phase >= 3 ? "时空膜力场已闭合 100%（轨道环投射）"
                     : info.Phase == 2 ? "时空膜铺设中 " + Pct(info.ShieldCover) + "（铺满后开始自转加速）"
                     : "轨道环组装中，护盾尚未开始铺设");
                 SetCond(_condSugar, true, "点火能量包已注入（累计 " + info.TotalSugar.ToString("N0") + "）");
