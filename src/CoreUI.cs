@@ -265,7 +265,9 @@ namespace ResonanceCore
                         BarTint = new Color(pc.r, pc.g, pc.b, 1f);
                 }
 
-                // If cloning fails, ShellTemplate stays null and the skin stays not ready.
+                // If cloning fails, ShellTemplate stays null and the skin stays not ready. A clone
+                // left by an earlier, unready capture is destroyed first.
+                if (ShellTemplate != null) UnityEngine.Object.Destroy(ShellTemplate);
                 ShellTemplate = CloneTemplate(panel.gameObject, "ResonanceShell");
                 Plugin.Log.LogInfo(
                     $"[UI] 原版件: 外壳={(ShellTemplate != null ? "有" : "无")} 按钮底={Name(HexBg)} 高光={Name(HexBorder)} " +

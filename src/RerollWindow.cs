@@ -1155,7 +1155,9 @@ namespace ResonanceCore
             }
 
             // The tip takes the first matching case: rolling, landed, drawn but not landed, a past
-            // landing recorded in CoreInfo, or the first-use hint.
+            // landing recorded in CoreInfo, or the first-use hint. The landing cost it quotes is
+            // this planet's, taken before RefreshState runs below.
+            _recCost = CoreLogic.RerollRecombinerCost(info.RerollCount);
             if (_stage == StageRoll)
             {
                 _tip.text = "摇奖机转动中 —— 抽签结果已经算好，正在逐颗开出来。";
