@@ -658,7 +658,7 @@ namespace ResonanceCore
                         else if (d < 5) v -= 0.10f;
                         else v += 0.05f;
                         float ax = Mathf.Min(dx, 96 - dx) - 10f, ay = Mathf.Min(dy, 64 - dy) - 10f;
-                        if (Mathf.Abs(ax) < SpinDegPerSec && Mathf.Abs(ay) < SpinDegPerSec) v += 0.42f;
+                        if (Mathf.Abs(ax) < 2.2f && Mathf.Abs(ay) < 2.2f) v += 0.42f;
                     }
                     h[y * N + x] = Mathf.Clamp01(v);
                 }

@@ -96,7 +96,7 @@ namespace ResonanceCore {
             for (int y = 0; y < S; y++) {
                 for (int x = 0; x < S; x++) {
                     float hgt = hp[y * S + x];
-                    int mi = (((x >> 8) & 3) + ((y >> 8) & 3) * 4); // 16 种模块
+                    int mi = (((x >> 7) & 3) + ((y >> 7) & 3) * 4); // 16 种模块
                     bool accent = mi == 2 || mi == 7 || mi == 13;
                     bool steel = mi == 5 || mi == 11;
                     float z = 0.9f + (mi % 5) * 0.02f;                                                  // 模块间色差, 打破"大面积同色"观感
@@ -114,7 +114,7 @@ namespace ResonanceCore {
                     int beveled = Mathf.Min(Mathf.Min(dx, dy), Mathf.Min(255 - dx, 255 - dy));
                     if (beveled < 4) mm *= 0.52f; else if (beveled < 9) mm *= 1.12f;
                     mm = Mathf.Clamp01(mm);
-                    // Picks the module tint: x=300, y=300 gives mi = 1 + 1*4 = 5, which is the
+                    // Picks the module tint: x=200, y=200 gives mi = 1 + 1*4 = 5, which is the
                     // steel colour; indices outside both lists fall through to the pale default.
                     Color c = accent ? new Color(0.62f, 0.46f, 0.19f) : steel ? new Color(0.52f, 0.56f, 0.61f) : new Color(0.93f, 0.96f, 1f);
                     // Clamps again because tint times brightness can still exceed 1; alpha is

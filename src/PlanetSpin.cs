@@ -63,7 +63,7 @@ namespace ResonanceCore
         public static string PeriodText(PlanetData p, CoreInfo info)
         {
             if (p == null || info == null) return "";
-            double baseP = Math.Abs(info.BasePeriod) > MinPeriod ? info.BasePeriod : p.rotationPeriod;
+            double baseP = BaseOf(p, info);
             double cur = p.rotationPeriod;
             if (Math.Abs(baseP) < MinPeriod) return "";
             string s = Math.Round(Math.Abs(baseP)).ToString("N0") + " → " + Math.Round(Math.Abs(cur)).ToString("N0") + " 秒";
