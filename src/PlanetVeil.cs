@@ -352,8 +352,11 @@ namespace ResonanceCore
             if (!Entries.TryGetValue(planetId, out var e)) return;
             Entries.Remove(planetId);
             // The meshes built for this veil go with it; the materials are shared by all planets.
-            if (e.Root != null) foreach (var mf in e.Root.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.Destroy(mf.sharedMesh);
-            if (e.Root != null) UnityEngine.Object.Destroy(e.Root);
+            if (e.Root != null)
+            {
+                foreach (var mf in e.Root.GetComponentsInChildren<MeshFilter>(true)) UnityEngine.Object.Destroy(mf.sharedMesh);
+                UnityEngine.Object.Destroy(e.Root);
+            }
         }
 
         // ===== 工具 =====
