@@ -256,7 +256,7 @@ namespace ResonanceCore
             // negative or overflowed count is priced as the first roll.
             int step = rollCount + 1;
             if (step <= 0) step = 1;
-            return (long)step * 2500L;
+            return step * 2500L;
         }
         /// <summary>
         /// Same progression as RerollFogCost, but keyed to applied reconstructions, so rolling and
@@ -266,7 +266,7 @@ namespace ResonanceCore
         {
             int step = applyCount + 1;
             if (step <= 0) step = 1;
-            return (long)step * 2500L;
+            return step * 2500L;
         }
         /// <summary>
         /// Returns the fraction of the remaining gap refilled each second. With 300 fill seconds
@@ -1185,7 +1185,7 @@ namespace ResonanceCore
             int each = (int)(sugarNeed / Math.Max(1, info.ResSugar.Length));
             for (int k = 0; k < info.ResSugar.Length; k++)
             {
-                long give = Math.Min((long)each, sugarNeed);
+                long give = Math.Min(each, sugarNeed);
                 if (info.ResSugar[k] < give) { added += give - info.ResSugar[k]; info.ResSugar[k] = give; }
             }
             // Fuel is raised straight to the tier caps without touching any storage.
@@ -2197,7 +2197,7 @@ namespace ResonanceCore
                         if (c.SaveMult <= 0.0001f) c.SaveMult = SaveMultiplier;
                         // Saves before version 15 have no PaidTier. An anchored core is assumed to
                         // have paid its DesiredTier; otherwise nothing is recorded.
-                        c.PaidTier = ver >= 15 ? Mathf.Clamp((int)r.ReadByte(), 0, 6) : (c.Anchor ? Mathf.Clamp(c.DesiredTier, 0, 6) : 0);
+                        c.PaidTier = ver >= 15 ? Mathf.Clamp(r.ReadByte(), 0, 6) : (c.Anchor ? Mathf.Clamp(c.DesiredTier, 0, 6) : 0);
                         c.RerollRollCount = ver >= 16 ? Math.Max(0, r.ReadInt32()) : 0;
                         Cores[c.PlanetId] = c;
                     }

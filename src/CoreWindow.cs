@@ -362,7 +362,7 @@ namespace ResonanceCore
 
             Canvas uiCanvas = EnsureCanvas();
             // With no dedicated canvas, the panel hangs directly under the game's overlay canvas.
-            Transform parent = uiCanvas != null ? (Transform)uiCanvas.transform : (Transform)UIRoot.instance.overlayCanvas.transform;
+            Transform parent = uiCanvas != null ? uiCanvas.transform : UIRoot.instance.overlayCanvas.transform;
 
             GameObject go;
             // Clones the game's window shell when a template exists; otherwise an empty node gets

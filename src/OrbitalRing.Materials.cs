@@ -454,7 +454,7 @@ namespace ResonanceCore
                     float rn = Mathf.Clamp01(r);
                     byte r0 = (byte)(Mathf.Lerp(1f, 0.62f, rn) * 255);   // 中心白，边缘偏青
                     byte g0 = (byte)(Mathf.Lerp(1f, 0.92f, rn) * 255);
-                    byte b0 = (byte)(255);
+                    byte b0 = 255;
                     px[y * S + x] = new Color32(r0, g0, b0, (byte)(a * 255));
                 }
             }

@@ -177,7 +177,7 @@ namespace ResonanceCore
                 for (int post = 0; post <= postCount; post++)
                 {
                     // along runs from -0.5 to 0.5, so the posts reach both ends of the edge.
-                    float along = -0.5f + (float)post / (float)postCount;
+                    float along = -0.5f + (float)post / postCount;
                     Vector3 pos = sx != 0f
                         ? new Vector3(sx * (size * 0.5f - 0.4f), size * along, slab * 0.5f)
                         : new Vector3(size * along, sy * (size * 0.5f - 0.4f), slab * 0.5f);

@@ -119,7 +119,7 @@ namespace ResonanceCore {
                     Color c = accent ? new Color(0.62f, 0.46f, 0.19f) : steel ? new Color(0.52f, 0.56f, 0.61f) : new Color(0.93f, 0.96f, 1f);
                     // Clamps again because tint times brightness can still exceed 1; alpha is
                     // fully opaque.
-                    px[y * S + x] = new Color32((byte)(Mathf.Clamp01(c.r * mm) * 255), (byte)(Mathf.Clamp01(c.g * mm) * 255), (byte)(Mathf.Clamp01(c.b * mm) * 255), (byte)(255));
+                    px[y * S + x] = new Color32((byte)(Mathf.Clamp01(c.r * mm) * 255), (byte)(Mathf.Clamp01(c.g * mm) * 255), (byte)(Mathf.Clamp01(c.b * mm) * 255), 255);
                 }
             }
             // Mipmaps are enabled, and with anisotropic filtering at 8 the tiled hull stays sharp
@@ -384,7 +384,7 @@ namespace ResonanceCore {
                 // uniform.
                 panel *= 0.9f + na * 0.18f;
                 float r = 0.1f * panel, g = 0.17f * panel, b = 0.36f * panel;
-                px[y * K + x] = new Color32((byte)(Mathf.Clamp01(r) * 255), (byte)(Mathf.Clamp01(g) * 255), (byte)(Mathf.Clamp01(b) * 255), (byte)(255));
+                px[y * K + x] = new Color32((byte)(Mathf.Clamp01(r) * 255), (byte)(Mathf.Clamp01(g) * 255), (byte)(Mathf.Clamp01(b) * 255), 255);
             }
             var t = new Texture2D(K, K, TextureFormat.RGBA32, true);
             t.name = "resonance-solar-cells";

@@ -409,7 +409,7 @@ namespace ResonanceCore
             // from BuildScanRing.
             for (int i = 0; i <= ScanSeg; i++)
             {
-                float a = Mathf.PI * 2f * i / (float)ScanSeg;
+                float a = Mathf.PI * 2f * i / ScanSeg;
                 vs[i] = SphPoint(r, th, a);               // 第一环
                 vs[ScanSeg + 1 + i] = SphPoint(r, thB, a); // 第二环
             }
@@ -1024,8 +1024,8 @@ namespace ResonanceCore
                 float y = radius * Mathf.Cos(th);
                 for (int j = 0; j < ScanSeg; j++)
                 {
-                    float p0 = Mathf.PI * 2f * j / (float)ScanSeg;
-                    float p1 = Mathf.PI * 2f * (j + 1) / (float)ScanSeg;
+                    float p0 = Mathf.PI * 2f * j / ScanSeg;
+                    float p1 = Mathf.PI * 2f * (j + 1) / ScanSeg;
                     var d0 = new Vector3(Mathf.Cos(p0), 0f, Mathf.Sin(p0));
                     var d1 = new Vector3(Mathf.Cos(p1), 0f, Mathf.Sin(p1));
                     var a = d0 * (rr - hw) + Vector3.up * y;

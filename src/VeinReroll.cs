@@ -586,7 +586,7 @@ namespace ResonanceCore
                 // System.Random in Roll untouched.
                 var rot = Maths.SphericalRotation(pos, UnityEngine.Random.value * 360f);
                 // AddModel 第二个参数是 objectId，传矿脉 id。
-                int modelId = GameMain.gpuiManager.AddModel((int)f.veinPool[veinId].modelIndex, veinId, pos, rot, true);
+                int modelId = GameMain.gpuiManager.AddModel(f.veinPool[veinId].modelIndex, veinId, pos, rot, true);
                 f.veinPool[veinId].modelId = modelId;
                 if (modelId == 0)
                     Plugin.Log.LogWarning("[重构] 矿脉 " + veinId.ToString() + " 模型实例创建失败 · modelIndex=" + f.veinPool[veinId].modelIndex.ToString() + " · type=" + type.ToString());
