@@ -165,10 +165,10 @@ namespace ResonanceCore
                 try
                 {
                     // Tier 6 is used only to print the top tier's resulting costs in the log. The
-                    // 8 printed beside it is a fixed literal, not read from C.TierAbsMult.
+                    // 8 printed beside it is C.AbsCeiling, not read from C.TierAbsMult.
                     int demoT = 6;
                     Plugin.Log.LogInfo("[倍率] 本存档资源倍率 = " + _mult.ToString("0.##") + "x" + why
-                        + " → 顶档 等效×" + (8f).ToString("0.#") + " = 本星 ×" + RelMult(demoT).ToString("0.##")
+                        + " → 顶档 等效×" + C.AbsCeiling.ToString("0.#") + " = 本星 ×" + RelMult(demoT).ToString("0.##")
                         + " · 点火白糖 " + SugarCost(demoT).ToString("N0")
                         + " · 建环每种 " + RingNeed(demoT).ToString("N0")
                         + " · 顶档燃料 " + AmPerSec(demoT).ToString("0.00") + " 反物质/s + " + PhPerSec(demoT).ToString("0") + " 光子/s");
@@ -223,40 +223,40 @@ namespace ResonanceCore
         /// and RingNeed is 141,421. RelMult 1 gives √0.5 ≈ 0.707, so 70,711 and 35,355. The upper
         /// clamp of 6 takes over above RelMult 72.
         /// </summary>
-        public static float PriceFactor(int tier) { return Mathf.Clamp(Mathf.Sqrt(RelMult(tier) / 2f), 0.6f, 6f); }
+        public static float PriceFactor(int tier) { return Mathf.Clamp(Mathf.Sqrt(RelMult(tier) / C.PriceRefRel), 0.6f, C.PriceCap); }
         public static float FuelFactor(int tier)
         {
-            float f = Mathf.Sqrt(RelMult(tier) / 2f);
+            float f = Mathf.Sqrt(RelMult(tier) / C.PriceRefRel);
             // Above 3 the excess grows at only 40%. RelMult 50 gives √25 = 5, softened to 3 + 2 ×
             // 0.4 = 3.8. RelMult 200 gives 10, softened to 5.8, then clamped to 5.
-            if (f > 3f) f = 3f + (f - 3f) * 0.40f;
-            return Mathf.Clamp(f, 0.5f, 5f);
+            if (f > C.FuelKnee) f = C.FuelKnee + (f - C.FuelKnee) * C.FuelSoft;
+            return Mathf.Clamp(f, 0.5f, C.FuelCap);
         }
         /// <summary>
         /// The base rates scale with FuelFactor. At factor 3.8 this is 9.5 units per second here
         /// and 190 per second in PhPerSec. Tier 0 burns nothing.
         /// </summary>
-        public static float AmPerSec(int tier)  { tier = Mathf.Clamp(tier, 0, 6); return tier <= 0 ? 0f : 2.5f * FuelFactor(tier); }
-        public static float PhPerSec(int tier)  { tier = Mathf.Clamp(tier, 0, 6); return tier <= 0 ? 0f : 50f * FuelFactor(tier); }
+        public static float AmPerSec(int tier)  { tier = Mathf.Clamp(tier, 0, 6); return tier <= 0 ? 0f : C.BaseAntimatterPerSec * FuelFactor(tier); }
+        public static float PhPerSec(int tier)  { tier = Mathf.Clamp(tier, 0, 6); return tier <= 0 ? 0f : C.BasePhotonPerSec * FuelFactor(tier); }
         /// <summary>
         /// Reserve caps hold 1,800 seconds of burn at the tier. At 9.5 per second the cap is
         /// 17,100. The −1e-3 stops float noise such as 17100.0001 from rounding up to 17,101.
         /// </summary>
-        public static long AmPoolCap(int tier)  { tier = Mathf.Clamp(tier, 1, 6); return (long)Math.Ceiling(AmPerSec(tier) * 1800f - 1e-3); }
-        public static long PhPoolCap(int tier)  { tier = Mathf.Clamp(tier, 1, 6); return (long)Math.Ceiling(PhPerSec(tier) * 1800f - 1e-3); }
+        public static long AmPoolCap(int tier)  { tier = Mathf.Clamp(tier, 1, 6); return (long)Math.Ceiling(AmPerSec(tier) * C.PoolSeconds - 1e-3); }
+        public static long PhPoolCap(int tier)  { tier = Mathf.Clamp(tier, 1, 6); return (long)Math.Ceiling(PhPerSec(tier) * C.PoolSeconds - 1e-3); }
         /// <summary>
         /// Both one-off costs use the same price factor and are rounded to whole items. They differ
         /// only in base: 100,000 sugar against 50,000 of each ring material.
         /// </summary>
-        public static long SugarCost(int tier)  { return (long)System.Math.Round(100000d * PriceFactor(tier)); }
-        public static long RingNeed(int tier)   { return (long)System.Math.Round(50000d * PriceFactor(tier)); }
+        public static long SugarCost(int tier)  { return (long)System.Math.Round((double)C.IgnitionSugarBase * PriceFactor(tier)); }
+        public static long RingNeed(int tier)   { return (long)System.Math.Round((double)C.RingMaterialBase * PriceFactor(tier)); }
         public static long RerollFogCost(int rollCount)
         {
             // Cost grows linearly with prior rolls: 0 prior rolls cost 2,500 and 3 cost 10,000. A
             // negative or overflowed count is priced as the first roll.
             int step = rollCount + 1;
             if (step <= 0) step = 1;
-            return step * 2500L;
+            return (long)step * C.RerollFogStep;
         }
         /// <summary>
         /// Same progression as RerollFogCost, but keyed to applied reconstructions, so rolling and
@@ -266,7 +266,7 @@ namespace ResonanceCore
         {
             int step = applyCount + 1;
             if (step <= 0) step = 1;
-            return step * 2500L;
+            return (long)step * C.RerollRecombinerStep;
         }
         /// <summary>
         /// Returns the fraction of the remaining gap refilled each second. With 300 fill seconds
@@ -322,7 +322,7 @@ namespace ResonanceCore
             { reason = "超频到 " + C.TierName[want] + " 档需补 " + addSugar.ToString("N0") + " 白糖（储料池 " + info.SugarReserve.ToString("N0") + "）"; return false; }
             // The fuel check uses the new tier's burn rate. An upgrade needs 30 seconds of the
             // higher consumption already in the reserve.
-            if (!ReserveEnough(info, want)) { reason = "升到 " + C.TierName[want] + " 档需要至少 " + (30f).ToString("0") + " 秒燃料（" + AmPerSec(want).ToString("0.#") + " 反物质/s + " + PhPerSec(want).ToString("0") + " 光子/s）—— 先把燃料投入储料池"; return false; }
+            if (!ReserveEnough(info, want)) { reason = "升到 " + C.TierName[want] + " 档需要至少 " + C.IgnitionReserveSeconds.ToString("0") + " 秒燃料（" + AmPerSec(want).ToString("0.#") + " 反物质/s + " + PhPerSec(want).ToString("0") + " 光子/s）—— 先把燃料投入储料池"; return false; }
             // 增量建环材料：差额扣不够就拒绝升档（放本星仓储、物流站或背包；沙盒豁免）
             if (addRing > 0 && !SandboxMode)
             {
@@ -427,7 +427,7 @@ namespace ResonanceCore
             foreach (CoreInfo info in Cores.Values)
             {
                 if (info.Ignited) was++;
-                info.Ignited = false; info.Tier = 0; info.Phase = 0; info.PhaseT = 0f; info.PhaseDur = 0f;
+                info.Ignited = false; info.Tier = 0; info.Phase = C.PhaseIdle; info.PhaseT = 0f; info.PhaseDur = 0f;
                 info.ShieldCover = 0f; info.Spin = 1f; info.FieldShield = 0f;
                 info.AmAcc = 0.0; info.PhAcc = 0.0; info.RegenAcc = 0.0; info.Standby = false;
                 info.Status = "无限资源存档 · 功能已禁用";
@@ -500,7 +500,7 @@ namespace ResonanceCore
             {
                 // A stopped core is held at phase 0 and 1× spin on every tick, which is how a stop
                 // reaches PlanetSpin.Sync above on the next tick.
-                info.Tier = 0; info.Phase = 0; info.PhaseT = 0f; info.PhaseDur = 0f;
+                info.Tier = 0; info.Phase = C.PhaseIdle; info.PhaseT = 0f; info.PhaseDur = 0f;
                 info.ShieldCover = 0f; info.Spin = 1f; info.SpinAngle = 0f;
                 // 停机待机：只维护基地
                 if (info.Standby)
@@ -520,14 +520,14 @@ namespace ResonanceCore
             }
 
             // 护盾被击黑 → 瞬间解除 + 紧急停机
-            if (info.Phase >= 4 && info.ShieldRatio <= 0.01f && RequireShield)
+            if (info.Phase >= C.PhaseRun && info.ShieldRatio <= 0.01f && RequireShield)
             { EmergencyStop(info, "护盾被击破，时空场瞬间解除"); return; }
 
             int tier = Mathf.Clamp(info.DesiredTier, 1, 6);
             // From spin-up onward, the running tier steps down one at a time until the shield
             // ratio meets C.TierShieldNeed for it. DesiredTier is untouched, so the tier climbs
             // back once the shield recovers.
-            if (info.Phase >= 3 && RequireShield)
+            if (info.Phase >= C.PhaseSpin && RequireShield)
             {
                 while (tier > 1 && info.ShieldRatio < C.TierShieldNeed[tier]) tier--;
                 // Below the tier-1 requirement the core stays Ignited but runs at Tier 0 and
@@ -547,7 +547,7 @@ namespace ResonanceCore
 
             // Fuel billing and regeneration start only in phase 4, so ring build, shield and
             // spin-up burn nothing.
-            if (info.Phase < 4)
+            if (info.Phase < C.PhaseRun)
             {
                 info.Status = PhaseStatus(info);
                 return;
@@ -643,7 +643,7 @@ namespace ResonanceCore
             if (vacancy <= 0L) { info.HubPowered = true; info.HubFuelPerMin = 0; info.HubStarveT = 0; return; }   // 已满：什么也不做
             // At dt = 1/60 this is 1,000,000 energy per tick, up to 60,000,000 per second, then
             // limited to the free battery space.
-            double req = 1e6 * (dt * 60d);   // 本帧上限：1 MJ × (dt × 60)
+            double req = C.HubOutputPerTick * (dt * 60d);   // 本帧上限：1 MJ × (dt × 60)
             if (req > vacancy) req = vacancy;                // 别超枢纽电池容量
             if (req <= 0) return;
             // 每星隐式电量池：先耗池，空了再从储料池/枢纽燃料槽取 1 件燃料补满
@@ -712,8 +712,8 @@ namespace ResonanceCore
         private static bool TakeHubFuel(CoreInfo info, StationComponent st, double perSec, out int kind, out double unit)
         {
             kind = 0; unit = 0;
-            if (info.ResAm > 0) { info.ResAm--; kind = 1; unit = perSec * 1800d; return true; }     // 储料池反物质
-            if (info.ResPh > 0) { info.ResPh--; kind = 2; unit = perSec * 600d; return true; }      // 储料池临界光子
+            if (info.ResAm > 0) { info.ResAm--; kind = 1; unit = perSec * C.HubSecPerAntimatter; return true; }     // 储料池反物质
+            if (info.ResPh > 0) { info.ResPh--; kind = 2; unit = perSec * C.HubSecPerPhoton; return true; }      // 储料池临界光子
             StationStore[] store = st.storage;
             if (store != null)
             {
@@ -721,8 +721,8 @@ namespace ResonanceCore
                 {
                     int id = store[i].itemId;
                     if (id <= 0 || store[i].count <= 0) continue;
-                    if (id == 1122) { store[i].count--; kind = 1; unit = perSec * 1800d; return true; }   // 枢纽自带燃料槽
-                    if (id == 1208) { store[i].count--; kind = 2; unit = perSec * 600d; return true; }    // 枢纽自带燃料槽
+                    if (id == C.AntimatterItem) { store[i].count--; kind = 1; unit = perSec * C.HubSecPerAntimatter; return true; }   // 枢纽自带燃料槽
+                    if (id == C.PhotonItem) { store[i].count--; kind = 2; unit = perSec * C.HubSecPerPhoton; return true; }    // 枢纽自带燃料槽
                 }
             }
             return false;
@@ -736,7 +736,7 @@ namespace ResonanceCore
             // unpowered even when no fuel kind was ever recorded.
             if (!info.HubPowered && info.HubStarveT > 0f) return "能量中心断料 → 枢纽断电（需" + (info.HubFuelKind == 2 ? "临界光子" : "反物质") + "）";
             if (info.HubFuelKind <= 0) return "能量中心待机（母线已接通，枢纽满电）";
-            float sec = info.HubFuelKind == 1 ? 1800f : 600f;
+            float sec = info.HubFuelKind == 1 ? C.HubSecPerAntimatter : C.HubSecPerPhoton;
             // 1,800 s is shown as 30 minutes and 600 s as 10 minutes, since both are at least 120
             // s.
             string dur = sec >= 120f ? (sec / 60f).ToString("0") + " 分钟" : sec.ToString("0") + " 秒";
@@ -748,7 +748,7 @@ namespace ResonanceCore
         {
             if (!info.Ignited) return;                      // 没点火就不部署
             if (info.StationDone) return;                   // 已部署
-            if (info.Phase < 2) return;                     // 护盾阶段起才部署
+            if (info.Phase < C.PhaseShield) return;                     // 护盾阶段起才部署
             // StationT throttles attempts to one per second. A missing site logs once per planet
             // and is retried a second later.
             info.StationT -= dt;
@@ -769,24 +769,24 @@ namespace ResonanceCore
         {
             switch (info.Phase)
             {
-                case 1:
+                case C.PhaseRing:
                     // A PhaseDur near zero means no duration was set, as in a record migrated
                     // without phase data, so it is derived here. A planet that has built its ring
                     // before rebuilds in 55% of the time.
-                    if (info.PhaseDur <= 0.01f) info.PhaseDur = C.TierRingSeconds[tier] * (info.Built ? 0.55f : 1f);
+                    if (info.PhaseDur <= 0.01f) info.PhaseDur = C.TierRingSeconds[tier] * (info.Built ? C.RebuildSpeedup : 1f);
                     info.PhaseT += dt;
                     if (info.PhaseT >= info.PhaseDur)
                     {
-                        info.PhaseT = 0f; info.Phase = 2;
+                        info.PhaseT = 0f; info.Phase = C.PhaseShield;
                         info.PhaseDur = C.TierShieldSeconds[tier];
                         info.ShieldCover = 0f;
                         // The log recomputes the duration from the tables rather than using
                         // PhaseDur, so it can differ from a duration restored from a save.
-                        Plugin.Log.LogInfo("[阶段] 行星 " + info.PlanetId + " 轨道环组装完成（" + C.TierName[tier] + " 档，用时 " + (C.TierRingSeconds[tier] * (info.Built ? 0.55f : 1f)).ToString("0") + "s）→ 开始覆盖时空护盾");
+                        Plugin.Log.LogInfo("[阶段] 行星 " + info.PlanetId + " 轨道环组装完成（" + C.TierName[tier] + " 档，用时 " + (C.TierRingSeconds[tier] * (info.Built ? C.RebuildSpeedup : 1f)).ToString("0") + "s）→ 开始覆盖时空护盾");
                     }
                     break;
 
-                case 2:
+                case C.PhaseShield:
                     if (info.PhaseDur <= 0.01f) info.PhaseDur = C.TierShieldSeconds[tier];
                     info.PhaseT += dt;
                     // ShieldCover rises linearly from 0 to 1 over the phase. ShieldRatio counts it
@@ -798,23 +798,23 @@ namespace ResonanceCore
                         // shield phase therefore still means a full ring rebuild next time.
                         info.PhaseT = 0f; info.ShieldCover = 1f; info.Built = true;
                         // Spin-up always takes 8 s, whatever the tier.
-                        info.Phase = 3; info.PhaseDur = 8f; info.Spin = 1f;
+                        info.Phase = C.PhaseSpin; info.PhaseDur = C.SpinUpSeconds; info.Spin = 1f;
                         Plugin.Log.LogInfo("[阶段] 行星 " + info.PlanetId + " 时空护盾覆盖完成 → 开始自转加速");
                     }
                     break;
 
-                case 3:
-                case 4:
+                case C.PhaseSpin:
+                case C.PhaseRun:
                     {
                         float tgt = C.TierSpinMult[Mathf.Clamp(tier, 1, 6)];
-                        if (info.Phase == 3)
+                        if (info.Phase == C.PhaseSpin)
                         {
                             info.PhaseT += dt;
                             float k = Mathf.Clamp01(info.PhaseT / Mathf.Max(0.01f, info.PhaseDur));
                             // k² eases in. With a target of 3×, spin is 1.5× at 4 s (k = 0.5, 25%
                             // of the way) and reaches 3× at 8 s.
                             info.Spin = Mathf.Lerp(1f, tgt, k * k);    // 先慢后快加速起转
-                            if (info.PhaseT >= info.PhaseDur) { info.Phase = 4; info.PhaseT = 0f; info.Spin = tgt; Plugin.Log.LogInfo("[阶段] 行星 " + info.PlanetId + " 稳定运行 · " + TierLabel(tier) + " · 自转 " + tgt.ToString("0.0") + "x（" + PlanetSpin.PeriodText(f.planet, info) + "）· 矿脉回填 +" + (RegenPct(tier) * 100f).ToString("0.0") + "%/秒（差额）· 填满约 " + C.TierFillSeconds[tier].ToString("0") + " 秒"); }
+                            if (info.PhaseT >= info.PhaseDur) { info.Phase = C.PhaseRun; info.PhaseT = 0f; info.Spin = tgt; Plugin.Log.LogInfo("[阶段] 行星 " + info.PlanetId + " 稳定运行 · " + TierLabel(tier) + " · 自转 " + tgt.ToString("0.0") + "x（" + PlanetSpin.PeriodText(f.planet, info) + "）· 矿脉回填 +" + (RegenPct(tier) * 100f).ToString("0.0") + "%/秒（差额）· 填满约 " + C.TierFillSeconds[tier].ToString("0") + " 秒"); }
                         }
                         else
                         {
@@ -845,10 +845,10 @@ namespace ResonanceCore
             // Phases outside 1..4, including 0, read as not started.
             switch (info.Phase)
             {
-                case 1: return "阶段 1/4 · 组装轨道环 " + (rp * 100f).ToString("0") + "%" + (info.Built ? "（锚点复用 · 加速建造）" : "");
-                case 2: return "阶段 2/4 · 覆盖时空护盾 " + (rp * 100f).ToString("0") + "%";
-                case 3: return "阶段 3/4 · 自转起转 " + info.Spin.ToString("0.0") + "x → " + C.TierSpinMult[Mathf.Clamp(info.Tier, 1, 6)].ToString("0.0") + "x";
-                case 4: return "阶段 4/4 · 稳定运行";
+                case C.PhaseRing: return "阶段 1/4 · 组装轨道环 " + (rp * 100f).ToString("0") + "%" + (info.Built ? "（锚点复用 · 加速建造）" : "");
+                case C.PhaseShield: return "阶段 2/4 · 覆盖时空护盾 " + (rp * 100f).ToString("0") + "%";
+                case C.PhaseSpin: return "阶段 3/4 · 自转起转 " + info.Spin.ToString("0.0") + "x → " + C.TierSpinMult[Mathf.Clamp(info.Tier, 1, 6)].ToString("0.0") + "x";
+                case C.PhaseRun: return "阶段 4/4 · 稳定运行";
                 default: return "未开启";
             }
         }
@@ -892,7 +892,7 @@ namespace ResonanceCore
                 // anything is taken, so a refusal costs nothing.
                 long poolSugar = info.SugarReserve;
                 if (poolSugar < cost) { reason = "点火能量包不足（储料池 " + poolSugar.ToString("N0") + " / " + cost.ToString("N0") + " 宇宙矩阵·白糖，" + TierLabel(want) + "）—— 先把白糖「投入材料」，或降档"; info.Status = reason; return false; }
-                if (!ReserveEnough(info, want)) { reason = "燃料储备不足（需 ≥ " + (30f).ToString("0") + " 秒用量，" + C.TierName[want] + " 档）—— 把反物质与临界光子投入储料池"; info.Status = reason; return false; }
+                if (!ReserveEnough(info, want)) { reason = "燃料储备不足（需 ≥ " + C.IgnitionReserveSeconds.ToString("0") + " 秒用量，" + C.TierName[want] + " 档）—— 把反物质与临界光子投入储料池"; info.Status = reason; return false; }
                 if (!SandboxMode)
                 {
                     string lackMat = RingMaterialLack(f, want, 0);
@@ -919,7 +919,7 @@ namespace ResonanceCore
             else
             {
                 // 有锚点 = 从「待机」重开（断料停机 / 正常停机）：不收糖不收材料，只校验燃料储备
-                if (!ReserveEnough(info, want)) { reason = "启动锚点有效，但储料池燃料不足（需 ≥ " + (30f).ToString("0") + " 秒用量）"; info.Status = reason; return false; }
+                if (!ReserveEnough(info, want)) { reason = "启动锚点有效，但储料池燃料不足（需 ≥ " + C.IgnitionReserveSeconds.ToString("0") + " 秒用量）"; info.Status = reason; return false; }
                 // Restarting from an anchor still runs the fuel check above, but skips sugar and
                 // materials entirely.
                 Plugin.Log.LogInfo("行星 " + info.PlanetId + " 重启：锚点有效，免投料");
@@ -933,7 +933,7 @@ namespace ResonanceCore
             // Setting the duration here keeps AdvancePhase's unset-duration fallback from
             // applying. A reused base gets 35% of the shield time; a first build starts with the
             // full ring time.
-            info.PhaseDur = built ? C.TierShieldSeconds[want] * 0.35f : C.TierRingSeconds[want];
+            info.PhaseDur = built ? C.TierShieldSeconds[want] * C.RebuildShieldFast : C.TierRingSeconds[want];
             info.ShieldCover = 0f;
             info.Spin = 1f;
             info.SpinAngle = 0f;
@@ -946,8 +946,8 @@ namespace ResonanceCore
             info.RegenAddedTotal = 0; info.RegenLogAcc = 0.0;          // 累计再生量归零
             info.Status = PhaseStatus(info);
             Plugin.Log.LogInfo(built
-                ? "[阶段] 行星 " + info.PlanetId + " 基地复用 · 环体已在轨（跳过建环）→ 时空膜重新加电 " + info.PhaseDur.ToString("0") + "s → 起转 " + (8f).ToString("0") + "s · 自转目标 " + C.TierSpinMult[want].ToString("0.0") + "x"
-                : "[阶段] 行星 " + info.PlanetId + " 点火开工 · " + C.TierName[want] + " 档 · 环体 " + info.PhaseDur.ToString("0") + "s → 护盾 " + C.TierShieldSeconds[want].ToString("0") + "s → 起转 " + (8f).ToString("0") + "s · 自转目标 " + C.TierSpinMult[want].ToString("0.0") + "x");
+                ? "[阶段] 行星 " + info.PlanetId + " 基地复用 · 环体已在轨（跳过建环）→ 时空膜重新加电 " + info.PhaseDur.ToString("0") + "s → 起转 " + C.SpinUpSeconds.ToString("0") + "s · 自转目标 " + C.TierSpinMult[want].ToString("0.0") + "x"
+                : "[阶段] 行星 " + info.PlanetId + " 点火开工 · " + C.TierName[want] + " 档 · 环体 " + info.PhaseDur.ToString("0") + "s → 护盾 " + C.TierShieldSeconds[want].ToString("0") + "s → 起转 " + C.SpinUpSeconds.ToString("0") + "s · 自转目标 " + C.TierSpinMult[want].ToString("0.0") + "x");
             // 点火瞬间同步一次矿脉组储量
             ResyncVeinGroups(f);
             // 诊断：护盾实测（0 = 行星没有行星护盾 → 护盾阶段会一直卡 0%）
@@ -1022,7 +1022,7 @@ namespace ResonanceCore
         private static void ResetBuild(CoreInfo info)
         {
             // Built is not cleared, which keeps the ring-skip for the next ignition.
-            info.Phase = 0; info.PhaseT = 0f; info.PhaseDur = 0f; info.ShieldCover = 0f; info.Spin = 1f; info.FieldShield = 0f;
+            info.Phase = C.PhaseIdle; info.PhaseT = 0f; info.PhaseDur = 0f; info.ShieldCover = 0f; info.Spin = 1f; info.FieldShield = 0f;
         }
 
         // —— 行星储料池补给：宇宙矩阵（白糖）/反物质/临界光子 —— ①手动投料 ②自动补料 ③沙盒一键填满。
@@ -1032,8 +1032,8 @@ namespace ResonanceCore
             if (info == null) return false;
             tier = Mathf.Clamp(tier, 1, 6);
             // Example: at 2.5 and 50 per second, the reserve needs 75 and 1,500 units.
-            double needAm = AmPerSec(tier) * 30f;
-            double needPh = PhPerSec(tier) * 30f;
+            double needAm = AmPerSec(tier) * C.IgnitionReserveSeconds;
+            double needPh = PhPerSec(tier) * C.IgnitionReserveSeconds;
             return info.ResAm >= needAm && info.ResPh >= needPh;
         }
 
@@ -1117,12 +1117,12 @@ namespace ResonanceCore
             // backpack, then from stations.
             if (needAm > 0)
             {
-                long have = CountOn(f, 1122);
+                long have = CountOn(f, C.AntimatterItem);
                 int take = (int)Math.Min(needAm, Math.Min(have, int.MaxValue));
-                if (take > 0) { take = TakeOn(f, 1122, take); info.ResAm += take; needAm -= take; total += take; }
+                if (take > 0) { take = TakeOn(f, C.AntimatterItem, take); info.ResAm += take; needAm -= take; total += take; }
                 if (needAm > 0)
                 {
-                    int takeT = TakeFromTowers(f, 1122, (int)Math.Min(needAm, int.MaxValue));
+                    int takeT = TakeFromTowers(f, C.AntimatterItem, (int)Math.Min(needAm, int.MaxValue));
                     if (takeT > 0) { info.ResAm += takeT; total += takeT; }
                 }
             }
@@ -1130,12 +1130,12 @@ namespace ResonanceCore
             long needPh = PhPoolCap(tier) - info.ResPh;   // 只取补到上限
             if (needPh > 0)
             {
-                long have = CountOn(f, 1208);
+                long have = CountOn(f, C.PhotonItem);
                 int take = (int)Math.Min(needPh, Math.Min(have, int.MaxValue));
-                if (take > 0) { take = TakeOn(f, 1208, take); info.ResPh += take; needPh -= take; total += take; }
+                if (take > 0) { take = TakeOn(f, C.PhotonItem, take); info.ResPh += take; needPh -= take; total += take; }
                 if (needPh > 0)
                 {
-                    int takeT = TakeFromTowers(f, 1208, (int)Math.Min(needPh, int.MaxValue));
+                    int takeT = TakeFromTowers(f, C.PhotonItem, (int)Math.Min(needPh, int.MaxValue));
                     if (takeT > 0) { info.ResPh += takeT; total += takeT; }
                 }
             }
@@ -1209,20 +1209,20 @@ namespace ResonanceCore
             long needAm = AmPoolCap(Mathf.Clamp(info.DesiredTier, 1, 6)) - info.ResAm;
             if (needAm > 0)
             {
-                int take = (int)Math.Min(needAm, Math.Min(CountOn(f, 1122), int.MaxValue));
-                if (take > 0) info.ResAm += TakeOn(f, 1122, take);
+                int take = (int)Math.Min(needAm, Math.Min(CountOn(f, C.AntimatterItem), int.MaxValue));
+                if (take > 0) info.ResAm += TakeOn(f, C.AntimatterItem, take);
                 // The need is recomputed after the storage take, so stations only make up what
                 // storage and the backpack could not.
                 needAm = AmPoolCap(Mathf.Clamp(info.DesiredTier, 1, 6)) - info.ResAm;
-                if (needAm > 0) info.ResAm += TakeFromTowers(f, 1122, (int)Math.Min(needAm, int.MaxValue));
+                if (needAm > 0) info.ResAm += TakeFromTowers(f, C.AntimatterItem, (int)Math.Min(needAm, int.MaxValue));
             }
             long needPh = PhPoolCap(Mathf.Clamp(info.DesiredTier, 1, 6)) - info.ResPh;
             if (needPh > 0)
             {
-                int take = (int)Math.Min(needPh, Math.Min(CountOn(f, 1208), int.MaxValue));
-                if (take > 0) info.ResPh += TakeOn(f, 1208, take);
+                int take = (int)Math.Min(needPh, Math.Min(CountOn(f, C.PhotonItem), int.MaxValue));
+                if (take > 0) info.ResPh += TakeOn(f, C.PhotonItem, take);
                 needPh = PhPoolCap(Mathf.Clamp(info.DesiredTier, 1, 6)) - info.ResPh;
-                if (needPh > 0) info.ResPh += TakeFromTowers(f, 1208, (int)Math.Min(needPh, int.MaxValue));
+                if (needPh > 0) info.ResPh += TakeFromTowers(f, C.PhotonItem, (int)Math.Min(needPh, int.MaxValue));
             }
         }
 
@@ -1422,7 +1422,7 @@ namespace ResonanceCore
                 // The target is natural × mult, capped at 800,000,000 so the int conversion below
                 // is safe. For example, natural 50,000 at mult 4 gives 200,000.
                 long targetL = (long)((double)natural * mult);
-                if (targetL > 800000000L) targetL = 800000000L;
+                if (targetL > C.VeinRegenCap) targetL = C.VeinRegenCap;
                 int target = (int)targetL;
                 targetSum += target;
                 int cur = pool[v].amount;
@@ -1674,8 +1674,8 @@ namespace ResonanceCore
             // it adds nothing, so only the planet's own shield counts then.
             if (info != null && info.Ignited)
             {
-                if (info.Phase >= 4) veil = 1f;
-                else if (info.Phase == 2) veil = Mathf.Clamp01(info.ShieldCover);
+                if (info.Phase >= C.PhaseRun) veil = 1f;
+                else if (info.Phase == C.PhaseShield) veil = Mathf.Clamp01(info.ShieldCover);
             }
             if (info != null)
             {
@@ -2124,9 +2124,9 @@ namespace ResonanceCore
                         }
                         // Phase is normalised against Ignited: an ignited record at phase 0
                         // restarts the ring build, and a stopped record is always at phase 0.
-                        if (c.Phase < 0 || c.Phase > 4) c.Phase = 0;
-                        if (c.Ignited && c.Phase == 0) c.Phase = 1;
-                        if (!c.Ignited) c.Phase = 0;
+                        if (c.Phase < C.PhaseIdle || c.Phase > C.PhaseRun) c.Phase = C.PhaseIdle;
+                        if (c.Ignited && c.Phase == C.PhaseIdle) c.Phase = C.PhaseRing;
+                        if (!c.Ignited) c.Phase = C.PhaseIdle;
                         if (c.Spin < 1f) c.Spin = 1f;
                         if (hasReserve)
                         {
@@ -2494,7 +2494,7 @@ namespace ResonanceCore
             long cost = SandboxMode ? 0L : RerollFogCost(info.RerollRollCount);
             if (cost > 0)
             {
-                long have = RerollItemHave(f, 5201);
+                long have = RerollItemHave(f, C.DarkFogMatrixId);
                 if (have < cost) { message = "黑雾矩阵不足：需要 " + Short(cost) + "，本星只有 " + Short(have); return false; }
             }
             // The seed mixes the tick clock, the planet id and the roll count, so repeated rolls
@@ -2505,7 +2505,7 @@ namespace ResonanceCore
             RollResult result = VeinReroll.Roll(info.Tier, info.PityEpic, seed);
             if (cost > 0)
             {
-                long taken = TakeRerollItem(f, 5201, cost);
+                long taken = TakeRerollItem(f, C.DarkFogMatrixId, cost);
                 if (taken < cost) { message = "黑雾矩阵不足：只扣到 " + Short(taken) + "/" + Short(cost); return false; }
             }
             info.RerollRollCount++;
@@ -2534,7 +2534,7 @@ namespace ResonanceCore
             long cost = SandboxMode ? 0L : RerollRecombinerCost(info.RerollCount);
             if (cost > 0)
             {
-                long have = RerollItemHave(f, 5203);
+                long have = RerollItemHave(f, C.RerollRecombinerId);
                 if (have < cost) { message = "物质重组器不足：需要 " + Short(cost) + "，本星只有 " + Short(have); return false; }
             }
             bool ok;
@@ -2551,7 +2551,7 @@ namespace ResonanceCore
             if (!ok) { message = "重构失败：" + (why ?? "未知原因") + "（未扣料）"; return false; }
             if (cost > 0)
             {
-                long taken = TakeRerollItem(f, 5203, cost);
+                long taken = TakeRerollItem(f, C.RerollRecombinerId, cost);
                 // A shortfall after success is only logged, and the reconstruction stays.
                 if (taken < cost) Plugin.Log.LogWarning("[联机] 物质重组器只扣到 " + taken + "/" + cost + "（落地已成功，记一笔）");
             }

@@ -84,8 +84,8 @@ namespace ResonanceCore
         /// Sized 7 so that tier numbers 1 to 6 index both arrays directly. BuildContent fills only
         /// slots 1..6, and slot 0 stays empty.
         /// </summary>
-        private GameObject[] _tierBtns = new GameObject[7];
-        private Image[] _tierBg = new Image[7];
+        private GameObject[] _tierBtns = new GameObject[C.TierCount];
+        private Image[] _tierBg = new Image[C.TierCount];
         /// <summary>
         /// Collects every button made by CoreUI.Btn: feed, fill, auto, ignite, stop, the six tiers,
         /// hub, ring and reroll. When the feature is disabled, Refresh greys all of them out in one
@@ -1136,14 +1136,14 @@ namespace ResonanceCore
             }
 
             // Building covers ignition through phase 3; phase 4 counts as running.
-            bool building = info.Ignited && info.Phase < 4;
+            bool building = info.Ignited && info.Phase < C.PhaseRun;
 
             if (_btnRingLabel != null)
             {
                 bool onStation = StationAccess.IsOnStation();
                 _btnRingLabel.text = onStation ? "下环" : "登环";
                 if (_btnRing != null)
-                    CoreUI.SetBtnEnabled(_btnRing, onStation || info.Standby || (info.Ignited && info.Phase >= 2));
+                    CoreUI.SetBtnEnabled(_btnRing, onStation || info.Standby || (info.Ignited && info.Phase >= C.PhaseShield));
             }
 
             // —— 状态行 ——
@@ -1190,9 +1190,9 @@ namespace ResonanceCore
                 {
                     // Phase is clamped to 1..4. Segment count is progress × 24; for example, 0.5
                     // progress shows "12/24 段".
-                    int ph = Mathf.Clamp(info.Phase, 1, 4);
+                    int ph = Mathf.Clamp(info.Phase, C.PhaseRing, C.PhaseRun);
                     string pt = "阶段 " + ph + "/4\u3000" + C.PhaseName[ph] + "\u3000" + (info.PhaseProgress * 100f).ToString("0") + "%";
-                    if (ph == 1) pt = pt + "\u3000·\u3000无人机施工 " + Mathf.RoundToInt(info.PhaseProgress * 24f) + "/24 段";
+                    if (ph == C.PhaseRing) pt = pt + "\u3000·\u3000无人机施工 " + Mathf.RoundToInt(info.PhaseProgress * 24f) + "/24 段";
                     else if (ph == 2) pt += "\u3000·\u3000无人机组沿膜前沿铺设";
                     if (ph >= 3) pt = pt + "\u3000·\u3000自转 " + info.Spin.ToString("0.0") + "x";
                     _phaseText.text = pt;
@@ -1207,9 +1207,9 @@ namespace ResonanceCore
             string shieldNote;
             // Phase decides first; only before phase 1 do standby, unloaded state and generator
             // count pick the note.
-            if (info.Phase >= 3) shieldNote = "时空膜力场 · 轨道环投射";
-            else if (info.Phase == 2) shieldNote = "时空膜铺设中 · " + Pct(info.ShieldCover);
-            else if (info.Phase == 1) shieldNote = "轨道环组装中（护盾未开始）";
+            if (info.Phase >= C.PhaseSpin) shieldNote = "时空膜力场 · 轨道环投射";
+            else if (info.Phase == C.PhaseShield) shieldNote = "时空膜铺设中 · " + Pct(info.ShieldCover);
+            else if (info.Phase == C.PhaseRing) shieldNote = "轨道环组装中（护盾未开始）";
             else if (info.Standby) shieldNote = "已下电（停机保基地 · 不再耗能维护护盾）";
             else if (!loaded) shieldNote = "行星未加载";
             else if (info.ShieldGenerators <= 0) shieldNote = "未建发生器（点火后由轨道环投射）";
@@ -1229,8 +1229,8 @@ namespace ResonanceCore
             // Item ids 1122 and 1208 are counted on the loaded planet for pool rows 0 and 1. Row 2
             // sums the count of every id in C.SugarItems. An unloaded planet shows 0 in all three
             // rows.
-            long haveAm = loaded ? CoreLogic.CountOn(f, 1122) : 0L;
-            long havePh = loaded ? CoreLogic.CountOn(f, 1208) : 0L;
+            long haveAm = loaded ? CoreLogic.CountOn(f, C.AntimatterItem) : 0L;
+            long havePh = loaded ? CoreLogic.CountOn(f, C.PhotonItem) : 0L;
             long haveSugar = 0L;
             if (loaded)
             {
@@ -1252,7 +1252,7 @@ namespace ResonanceCore
             _poolAvail[2].text = haveSugar.ToString("N0");
 
             // —— 档位按钮底色 ——
-            for (int t = 1; t < 7; t++)
+            for (int t = 1; t < C.TierCount; t++)
             {
                 // Highlights only the desired tier's button; all others get the hex tint.
                 if (_tierBg[t] != null)
@@ -1273,12 +1273,12 @@ namespace ResonanceCore
             // Three wordings follow: ignited, standby and idle.
             if (info.Ignited)
             {
-                SetCond(_condShield, shieldOk, info.Phase >= 3 ? "时空膜力场已闭合 100%（轨道环投射）"
-                    : info.Phase == 2 ? "时空膜铺设中 " + Pct(info.ShieldCover) + "（铺满后开始自转加速）"
+                SetCond(_condShield, shieldOk, info.Phase >= C.PhaseSpin ? "时空膜力场已闭合 100%（轨道环投射）"
+                    : info.Phase == C.PhaseShield ? "时空膜铺设中 " + Pct(info.ShieldCover) + "（铺满后开始自转加速）"
                     : "轨道环组装中，护盾尚未开始铺设");
                 SetCond(_condSugar, true, "点火能量包已注入（累计 " + info.TotalSugar.ToString("N0") + "）");
                 // Fuel is only judged once phase 4 is reached; earlier phases always show ✓.
-                SetCond(_condFuel, info.Phase >= 4 ? fuelOk : true, info.Phase >= 4
+                SetCond(_condFuel, info.Phase >= C.PhaseRun ? fuelOk : true, info.Phase >= C.PhaseRun
                     ? "储料池燃料" + (fuelOk ? "充足" : "即将耗尽") + "（" + C.TierName[tier] + " 档）"
                     : "建造阶段暂不计费（稳定运行后才扣燃料）");
             }
@@ -1314,7 +1314,7 @@ namespace ResonanceCore
             {
                 // Max(0.01) keeps a zero or tiny multiplier from dividing by zero.
                 double target = Math.Abs(basePeriod / Math.Max(0.01f, C.TierSpinMult[want]));
-                if (info.Ignited && info.Phase >= 3)
+                if (info.Ignited && info.Phase >= C.PhaseSpin)
                     tierLine = tierLine + "\u3000周期 " + Math.Round(Math.Abs(PlanetSpin.Period(planet))).ToString("N0") + "s → " + Math.Round(target).ToString("N0") + "s";
                 else
                     tierLine = tierLine + "\u3000目标 " + Math.Round(target).ToString("N0") + "s";
@@ -1338,9 +1338,9 @@ namespace ResonanceCore
                 _hintText.color = info.Emergency ? CoreUI.WarnColor : CoreUI.DimColor;
                 if (building)
                 {
-                    if (info.Phase == 1)
+                    if (info.Phase == C.PhaseRing)
                         hint = "4 架建造无人机正在吊装环体（" + Mathf.RoundToInt(info.PhaseProgress * 24f) + "/24 段）\u3000剩余 " + Mathf.Max(0f, info.PhaseDur - info.PhaseT).ToString("0") + " 秒";
-                    else if (info.Phase == 2)
+                    else if (info.Phase == C.PhaseShield)
                         hint = "时空护盾从极点铺向南极\u3000剩余 " + Mathf.Max(0f, info.PhaseDur - info.PhaseT).ToString("0") + " 秒";
                     else
                         hint = "自转加速中，稳定后开始扣燃料与收货";
@@ -1514,7 +1514,7 @@ namespace ResonanceCore
             }
             // Boarding needs standby, or ignition with phase 2 reached. This matches the button's
             // enable rule in Refresh.
-            if (!info.Standby && (!info.Ignited || info.Phase < 2))
+            if (!info.Standby && (!info.Ignited || info.Phase < C.PhaseShield))
             {
                 Toast("甲板还没装好：环体与护盾铺完之后才能登环");
                 Refresh();

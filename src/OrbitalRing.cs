@@ -153,7 +153,7 @@ namespace ResonanceCore
                 CoreInfo info = all[i];
                 // && binds tighter than ||, so an instance is kept only when shown and either
                 // ignited at phase 1 or later, or in standby; every other case is killed.
-                if (!(show && (info.Ignited && info.Phase >= 1 || info.Standby))) { Kill(info.PlanetId); continue; }
+                if (!(show && (info.Ignited && info.Phase >= C.PhaseRing || info.Standby))) { Kill(info.PlanetId); continue; }
                 // A core outside the local star system is killed only if it is already cached.
                 if (!CoreLogic.InLocalStar(info.PlanetId)) { if (Entries.ContainsKey(info.PlanetId)) Kill(info.PlanetId); continue; }
                 try
@@ -435,7 +435,7 @@ namespace ResonanceCore
             // Progress 0.5 gives floor(12.0001) = 12 chunks; the +0.0001 lets values a hair below
             // a whole step, like 0.99999 × 24, still count. Outside phase 1, or in standby, all 24
             // are shown.
-            int want = !standby && info.Phase == 1
+            int want = !standby && info.Phase == C.PhaseRing
                 ? Mathf.Clamp(Mathf.FloorToInt(info.PhaseProgress * ChunkCount + 0.0001f), 0, ChunkCount)
                 : ChunkCount;
             // Chunk objects are only touched when the target count differs from the count last
@@ -458,10 +458,10 @@ namespace ResonanceCore
                 }
                 e.Shown = want;
             }
-            bool showNodes = standby || info.Phase >= 2;   // 待机预览或施工完成后可见
+            bool showNodes = standby || info.Phase >= C.PhaseShield;   // 待机预览或施工完成后可见
             // The shield layer shows once phase is past 2, or in phase 2 once ShieldCover reaches
             // 0.3.
-            bool showFx = !standby && info.Phase >= 2 && (info.Phase > 2 || info.ShieldCover >= 0.3f); // 护罩：收工或护罩覆盖达 30% 即浮现
+            bool showFx = !standby && info.Phase >= C.PhaseShield && (info.Phase > C.PhaseShield || info.ShieldCover >= 0.3f); // 护罩：收工或护罩覆盖达 30% 即浮现
             if (e.Nodes != null && e.Nodes.activeSelf != showNodes) e.Nodes.SetActive(showNodes);
             if (e.Fx != null && e.Fx.activeSelf != showFx) e.Fx.SetActive(showFx);
             // 甲板/广场/塔/站核与节点同步显隐
@@ -471,13 +471,13 @@ namespace ResonanceCore
             if (e.StationCore != null && e.StationCore.activeSelf != showNodes) e.StationCore.SetActive(showNodes);
             if (e.CoreTower != null && e.CoreTower.activeSelf != showNodes) e.CoreTower.SetActive(showNodes);
             // Drones exist only during phases 1 and 2 of an ignited core.
-            bool showDrone = !standby && (info.Phase == 1 || info.Phase == 2);
+            bool showDrone = !standby && (info.Phase == C.PhaseRing || info.Phase == C.PhaseShield);
             if (e.DronesRoot != null && e.DronesRoot.gameObject.activeSelf != showDrone)
                 e.DronesRoot.gameObject.SetActive(showDrone);
             // 星体箭头：只在施工阶段显示
             if (e.Guide != null)
             {
-                bool ok = !standby && info.Phase == 1;
+                bool ok = !standby && info.Phase == C.PhaseRing;
                 if (e.Guide.activeSelf != ok) e.Guide.SetActive(ok);
             }
         }
@@ -490,7 +490,7 @@ namespace ResonanceCore
             float t = Time.time;
             float ring = e.RingR, bw = e.BandW;
             var D = e.Drones;
-            if (info.Phase == 1)
+            if (info.Phase == C.PhaseRing)
             {
                 // 机器人执行浇筑+焊接+充能 · 本地绕环施工
                 float realAng = Mathf.Clamp01(info.PhaseProgress) * 360f;
@@ -530,7 +530,7 @@ namespace ResonanceCore
                     }
                 }
             }
-            else if (info.Phase == 2)
+            else if (info.Phase == C.PhaseShield)
             {
                 // 维护者机器人执行安装+封闭 · 围球轨道升起
                 float cover = Mathf.Clamp01(info.ShieldCover);

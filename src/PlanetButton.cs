@@ -72,7 +72,7 @@ namespace ResonanceCore
             btn.colors = cb;
             btn.onClick.AddListener(OnClick);
 
-            _label = CoreUI.Label(go.transform, "label", "矿物再生", 0f, 0f, 0f, 0f, 14, new Color(0.82f, 0.94f, 1f), TextAnchor.MiddleCenter);
+            _label = CoreUI.Label(go.transform, "label", C.LButton, 0f, 0f, 0f, 0f, 14, new Color(0.82f, 0.94f, 1f), TextAnchor.MiddleCenter);
             RectTransform lrt = _label.rectTransform;
             // The zero rect passed above is replaced here by full-stretch anchors, so the label
             // fills the button.
@@ -118,11 +118,11 @@ namespace ResonanceCore
             // standby anchor. An ignited core shows its phase and percent while Phase is below 4,
             // and its tier name from then on, with the index clamped to 0..6. A PhaseProgress of
             // 0.374 prints 37%.
-            string text = "矿物再生";
+            string text = C.LButton;
             if (disabled)
                 text += "\u3000·\u3000本档无限资源 · 已禁用";
             else if (ignited)
-                text += info.Phase < 4
+                text += info.Phase < C.PhaseRun
                     ? "\u3000·\u3000" + CoreLogic.PhaseShort(info) + " " + (info.PhaseProgress * 100f).ToString("0") + "%"
                     : "\u3000·\u3000" + C.TierName[Mathf.Clamp(info.Tier, 0, 6)] + " 运行中";
             else if (!hasFactory)
@@ -223,8 +223,8 @@ namespace ResonanceCore
                 // Only the hub station's window gets the new title, and it is assigned only when
                 // the text differs.
                 if (!SpaceStation.IsHubStation(factory, pool[id])) return;
-                if (__instance.titleText.text != "轨道物流枢纽 · 共振冠冕")
-                    __instance.titleText.text = "轨道物流枢纽 · 共振冠冕";
+                if (__instance.titleText.text != C.HubStationTitle)
+                    __instance.titleText.text = C.HubStationTitle;
             }
             catch { }
         }

@@ -91,7 +91,7 @@ namespace ResonanceCore
             {
                 // Planets that fail any condition lose their veil at once. Planets that pass go to
                 // Ensure, which reuses or rebuilds the entry.
-                if (!info.Ignited || info.Phase < 2 || !CoreLogic.InLocalStar(info.PlanetId))
+                if (!info.Ignited || info.Phase < C.PhaseShield || !CoreLogic.InLocalStar(info.PlanetId))
                 {
                     if (Entries.ContainsKey(info.PlanetId)) Kill(info.PlanetId);
                     continue;
@@ -103,7 +103,7 @@ namespace ResonanceCore
                     {
                         // Phase 2 means cover is still in progress. Any later phase forces Cover
                         // to 1, which is exactly what turns the bolts on further down.
-                        e.Covering = info.Phase == 2;
+                        e.Covering = info.Phase == C.PhaseShield;
                         e.Cover = e.Covering ? Mathf.Clamp01(info.ShieldCover) : 1f;
                     }
                 }

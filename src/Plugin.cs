@@ -23,7 +23,7 @@ namespace ResonanceCore
     /// <summary>
     /// 行星时空场·矿物再生模组（行星级时空场，无地面建筑）
     /// </summary>
-    [BepInPlugin("com.lanravo.resonancecore", "行星时空场·矿物再生", "0.14.14")]
+    [BepInPlugin(C.Guid, C.Name, C.Version)]
     [BepInDependency("crecheng.DSPModSave", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("dsp.nebula-multiplayer-api", BepInDependency.DependencyFlags.HardDependency)]
     [ModSaveSettings(LoadOrder = LoadOrder.Preload)]
@@ -79,7 +79,7 @@ namespace ResonanceCore
             // Nebula 联机层最先初始化
             try { Mp.Init(); } catch (Exception e) { Log.LogWarning("[联机] Nebula 接口初始化失败（联机功能不可用，单机不受影响）: " + e); }
 
-            _harmony = new Harmony("com.lanravo.resonancecore");
+            _harmony = new Harmony(C.Guid);
             try
             {
                 // Attribute-based patches are applied here; if this throws, Awake logs an error
@@ -145,7 +145,7 @@ namespace ResonanceCore
             }
             catch (Exception e) { Log.LogWarning("[补丁] ESC 关窗补丁挂载失败（仍可用 × / 关闭键）: " + e.Message); }
 
-            Log.LogInfo("行星时空场·矿物再生 v0.14.14 已加载（行星级时空场，无地面建筑）");
+            Log.LogInfo(C.Name + " v" + C.Version + " 已加载（行星级时空场，无地面建筑）");
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace ResonanceCore
         public void IntoOtherSave() => CoreLogic.Clear();
 
         // —— Nebula（IMultiplayerModWithSettings）——
-        public string Version => "0.14.14";
+        public string Version => C.Version;
         /// <summary>
         /// Uses an ordinal exact match, so any difference, even trailing text on either version,
         /// fails the check.

@@ -959,8 +959,8 @@ namespace ResonanceCore
             _haveRec = 0L;
             if (!_free && factory != null)
             {
-                _haveFog = CoreLogic.RerollItemHave(factory, 5201);
-                _haveRec = CoreLogic.RerollItemHave(factory, 5203);
+                _haveFog = CoreLogic.RerollItemHave(factory, C.DarkFogMatrixId);
+                _haveRec = CoreLogic.RerollItemHave(factory, C.RerollRecombinerId);
             }
             _canFog = _free || _haveFog >= _fogCost;
             _canRec = _free || _haveRec >= _recCost;
@@ -1146,7 +1146,7 @@ namespace ResonanceCore
                     ? "时空场 " + CoreLogic.PhaseShort(info) + "（未稳定运行）"
                     : (info.Standby ? "时空场已停机" : "时空场未点火"));
             // The pity count is capped at 10 for display, so a count of 12 reads 10/10.
-            _sub.text = fieldLine + (tier > 1 ? "　·　高档位提升稀有矿权重" : "") + "　·　极稀有保底 " + Mathf.Min(info.PityEpic, 10) + "/" + 10;
+            _sub.text = fieldLine + (tier > 1 ? "　·　高档位提升稀有矿权重" : "") + "　·　极稀有保底 " + Mathf.Min(info.PityEpic, C.RerollPityEpic) + "/" + C.RerollPityEpic;
 
             // 摇奖进行中由 TickRoll 负责画胶囊。
             if (_stage != StageRoll)
@@ -1317,7 +1317,7 @@ namespace ResonanceCore
                 long fogCost = CoreLogic.SandboxMode ? 0L : CoreLogic.RerollFogCost(info.RerollRollCount);
                 if (fogCost > 0L)
                 {
-                    long have = CoreLogic.RerollItemHave(factory, 5201);
+                    long have = CoreLogic.RerollItemHave(factory, C.DarkFogMatrixId);
                     if (have < fogCost)
                     {
                         Fail("黑雾矩阵不足：需要 " + CoreLogic.Short(fogCost) + "，本星只有 " + CoreLogic.Short(have));
@@ -1332,7 +1332,7 @@ namespace ResonanceCore
                 RollResult result = VeinReroll.Roll(info.Tier, info.PityEpic, seed);
                 if (fogCost > 0L)
                 {
-                    long taken = CoreLogic.TakeRerollItem(factory, 5201, fogCost);
+                    long taken = CoreLogic.TakeRerollItem(factory, C.DarkFogMatrixId, fogCost);
                     if (taken < fogCost)
                     {
                         Fail("黑雾矩阵不足：只扣到 " + CoreLogic.Short(taken) + "/" + CoreLogic.Short(fogCost));
@@ -1445,7 +1445,7 @@ namespace ResonanceCore
             long recCost = CoreLogic.SandboxMode ? 0L : CoreLogic.RerollRecombinerCost(info.RerollCount);
             if (recCost > 0L)
             {
-                long have = CoreLogic.RerollItemHave(factory, 5203);
+                long have = CoreLogic.RerollItemHave(factory, C.RerollRecombinerId);
                 if (have < recCost)
                 {
                     Fail("物质重组器不足：需要 " + CoreLogic.Short(recCost) + "，本星只有 " + CoreLogic.Short(have));
@@ -1477,7 +1477,7 @@ namespace ResonanceCore
             // landing stands.
             if (recCost > 0L)
             {
-                long taken = CoreLogic.TakeRerollItem(factory, 5203, recCost);
+                long taken = CoreLogic.TakeRerollItem(factory, C.RerollRecombinerId, recCost);
                 if (taken < recCost)
                 {
                     // 落地已成功：扣料差额记一笔，但不回滚矿脉。

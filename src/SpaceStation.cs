@@ -37,7 +37,7 @@ namespace ResonanceCore
         /// <summary>
         /// SeedSlots puts entry i into slot i, so this single entry seeds only slot 0.
         /// </summary>
-        static readonly int[] SeedItems = { 1122 }; // 仅反物质
+        static readonly int[] SeedItems = { C.AntimatterItem }; // 仅反物质
 
         /// <summary>
         /// Set once Proto has walked a loaded item table, so a failed scan is not repeated. It
@@ -204,7 +204,7 @@ namespace ResonanceCore
             DiagOnce(f, st, info.PlanetId);
 
             // 电量低于上限的 8% 就预充一次。
-            if (st.energyMax > 0 && st.energy < (long)(st.energyMax * 0.08f) && _precharged.Add(info.PlanetId))
+            if (st.energyMax > 0 && st.energy < (long)(st.energyMax * C.HubInitEnergyPct) && _precharged.Add(info.PlanetId))
             {
                 // _precharged makes this a one-time top-up per planet. For example, energyMax
                 // 1,000,000 gives a threshold of 80,000; a later drop below it triggers no second
@@ -524,7 +524,7 @@ namespace ResonanceCore
                     for (int i = 0; i < st.storage.Length; i++)
                     {
                         if (st.storage[i].itemId == 6006 && st.storage[i].max > 0) matrix = true; // 宇宙矩阵
-                        if (st.storage[i].itemId == 1122) amSlot = i; // 反物质
+                        if (st.storage[i].itemId == C.AntimatterItem) amSlot = i; // 反物质
                     }
 
                 bool networkOk = (sig <= 0); // sig>0 即接入了电网
@@ -664,7 +664,7 @@ namespace ResonanceCore
             if (s == null || s.energyMax <= 0) return;
             try
             {
-                long want = (long)(s.energyMax * 0.08f);
+                long want = (long)(s.energyMax * C.HubInitEnergyPct);
                 if (s.energy < want) s.energy = want;
                 Plugin.Log.LogInfo($"[枢纽] 站 id={s.id} 出厂预充 {want:N0} / {s.energyMax:N0} 能量（够第一趟取料，之后靠反物质转换器）");
             }

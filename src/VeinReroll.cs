@@ -127,7 +127,7 @@ namespace ResonanceCore
             int distinct = 4 + rnd.Next(3);                    // 4-6 种
             if (distinct > pool.Count) distinct = pool.Count;
             if (distinct < 3) distinct = 3;
-            bool quota = pity >= 10;
+            bool quota = pity >= C.RerollPityEpic;
             if (quota) r.Pity = true;
 
             // Mag is taken before any other draw, so it occupies slot 0 and is gone from the pool
@@ -382,11 +382,11 @@ namespace ResonanceCore
             for (int i = 0; i < veins.Count; i++)
             {
                 var v = veins[i];
-                int given = Mathf.Clamp(v.amount, 1, 800000000);   // 储量上限 8 亿
+                int given = Mathf.Clamp(v.amount, 1, C.VeinRegenCap);   // 储量上限 8 亿
                 full10[i + 1] = given;
                 // A generated amount of 500000 starts at 500 and grows toward 500000; any amount
                 // under 1000 truncates to 0 and is raised to 1.
-                v.amount = Mathf.Max(1, (int)(given * 0.001f));  // 先只放 1/1000，其余靠生长补足
+                v.amount = Mathf.Max(1, (int)(given * C.GrowSeedPct));  // 先只放 1/1000，其余靠生长补足
                 veins[i] = v;
             }
 
