@@ -476,10 +476,10 @@ private static Transform[] BuildDrones(Transform parent, float S, int planetId)
     // identity under the parent.
     root.localPosition = Vector3.zero; root.localRotation = Quaternion.identity;
     root.localScale = Vector3.one;
-    var drones = new Transform[4];
+    var drones = new Transform[DroneCount];
     // All four drones start at the root's origin with identity rotation, so they overlap until
     // something moves the returned transforms.
-    for (int i = 0; i < 4; i++)
+    for (int i = 0; i < DroneCount; i++)
     {
         var go = new GameObject("drone-" + i) { layer = parent.gameObject.layer };
         var tr = go.transform;

@@ -288,7 +288,7 @@ namespace ResonanceCore
             root.transform.localPosition = Vector3.zero;
             // The tilt lives on root while spin stays at identity, so turning spin later rotates
             // the whole station inside the tilted plane.
-            root.transform.localRotation = Quaternion.Euler(TiltX, 0f, 6f);
+            root.transform.localRotation = Quaternion.Euler(TiltX, 0f, TiltZ);
             root.transform.localScale = Vector3.one;
             Transform spin = new GameObject("spin").transform;
             spin.gameObject.layer = root.layer;

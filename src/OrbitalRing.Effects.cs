@@ -396,12 +396,12 @@ internal static partial class OrbitalRing
         ventY = bandW * 0.66f;
         // There are eight vents, and each has a core and a shock ring that share its index i
         // across all six arrays.
-        Transform[] arr = new Transform[8];
-        mats = new Material[8];
-        cores = new Transform[8];
-        coreMats = new Material[8];
-        shocks = new Transform[8];
-        shockMats = new Material[8];
+        Transform[] arr = new Transform[VentCount];
+        mats = new Material[VentCount];
+        cores = new Transform[VentCount];
+        coreMats = new Material[VentCount];
+        shocks = new Transform[VentCount];
+        shockMats = new Material[VentCount];
 
         // Every shock ring gets its own copy of this prototype, so their alphas can fade
         // independently.
@@ -409,11 +409,11 @@ internal static partial class OrbitalRing
                                             new Color(0.62f, 0.95f, 1.00f, 0.55f),
                                             3052);
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < VentCount; i++)
         {
             // The angles match the ripples, and each vent sits on the ring circle itself at height
             // ventY.
-            float ang = Mathf.PI * 2f * i / 8f + 0.17f;
+            float ang = Mathf.PI * 2f * i / VentCount + 0.17f;
             Vector3 pos = new Vector3(Mathf.Cos(ang) * ringR,
                                       ventY,
                                       Mathf.Sin(ang) * ringR);

@@ -104,7 +104,7 @@ namespace ResonanceCore
             // For N = 512 a ≈ 73.14 and b = 64 pixels, giving 7 cells across and 8 rows down.
             // Because the row count is even, the half-cell shear per row adds up to exactly 4
             // whole cells at y = N, so the pattern wraps at the texture edge.
-            float a = N / 7f, b = N / 8f;
+            float a = (float)N / HubHexNX, b = (float)N / HubHexNY;
             float q = y / b;
             float fq = x / a - q * 0.5f;
             float fr = -fq - q;                                 // 立方坐标 q+r+s=0

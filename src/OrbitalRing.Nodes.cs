@@ -453,11 +453,11 @@ namespace ResonanceCore {
         // block, a coil torus and three angled fins each.
         private static void AppendVentNozzles(MeshBuilder b, float ringR, float bandW)
         {
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < VentCount; i++)
             {
                 // These are the shield links' angles, so each nozzle sits over a link's ring end:
                 // nozzle centre at 0.5·bandW high, link start at 0.42·bandW.
-                float a = Mathf.PI * 2f * i / 8f + 0.17f, ca = Mathf.Cos(a), sa = Mathf.Sin(a);
+                float a = Mathf.PI * 2f * i / VentCount + 0.17f, ca = Mathf.Cos(a), sa = Mathf.Sin(a);
                 Vector3 ang = new Vector3(ca, 0f, sa), cen = ang * ringR + Vector3.up * (bandW * 0.5f);
                 // LookRotation points local +z outward, and every offset below is turned by rot,
                 // so each nozzle keeps the same layout at every angle.
