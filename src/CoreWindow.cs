@@ -1527,7 +1527,7 @@ namespace ResonanceCore
 
         private void OnFeed()
         {
-            if (SendToHost(0, 0, "投入材料")) return;
+            if (SendToHost(Mp.ActFeed, 0, "投入材料")) return;
             Act(info =>
             {
                 string msg;
@@ -1541,7 +1541,7 @@ namespace ResonanceCore
 
         private void OnFillAll()
         {
-            if (SendToHost(1, 0, "一键填满")) return;
+            if (SendToHost(Mp.ActFillAll, 0, "一键填满")) return;
             Act(info =>
             {
                 string msg;
@@ -1553,14 +1553,14 @@ namespace ResonanceCore
 
         private void OnToggleAuto()
         {
-            if (SendToHost(2, 0, "切换自动补料")) return;
+            if (SendToHost(Mp.ActToggleAuto, 0, "切换自动补料")) return;
             // Flips the flag locally. Act then notifies the host and refreshes the label.
             Act(info => { info.AutoFeed = !info.AutoFeed; });
         }
 
         private void OnIgnite()
         {
-            if (SendToHost(3, 0, "开启时空场")) return;
+            if (SendToHost(Mp.ActIgnite, 0, "开启时空场")) return;
             Act(info =>
             {
                 string why;
@@ -1576,7 +1576,7 @@ namespace ResonanceCore
 
         private void OnStop()
         {
-            if (SendToHost(4, 0, "停机")) return;
+            if (SendToHost(Mp.ActStop, 0, "停机")) return;
             Act(info => { CoreLogic.NormalStop(info); });
         }
 
@@ -1588,7 +1588,7 @@ namespace ResonanceCore
 
         private void OnPickTier(int t)
         {
-            if (SendToHost(5, t, "切换档位 " + CoreLogic.TierLabel(t))) return;
+            if (SendToHost(Mp.ActSetTier, t, "切换档位 " + CoreLogic.TierLabel(t))) return;
             Act(info =>
             {
                 string why;
