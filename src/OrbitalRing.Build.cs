@@ -121,9 +121,9 @@ namespace ResonanceCore
             // The dome base box is centred 0.12B above the shaft top and 0.18B tall, so its top
             // face is at about domeX + 0.21B.
             hullB.Box(0, At(domeX + B * 0.12f, 0f, 0f), new Vector3(B * 0.62f, B * 0.18f, B * 0.62f), ruRot);
-            for (int p8 = 0; p8 < 8; p8++)
+            for (int fin = 0; fin < 8; fin++)
             {
-                Quaternion pn = ruRot * Quaternion.Euler(0f, p8 * 45f, 0f);
+                Quaternion pn = ruRot * Quaternion.Euler(0f, fin * 45f, 0f);
                 // Eight fins at 45° steps stand 0.26B out from the axis. Each is tilted by -26°
                 // about its own x axis.
                 hullB.Box(2, At(domeX + B * 0.30f, 0f, 0f) + pn * new Vector3(0f, 0f, B * 0.26f), new Vector3(B * 0.22f, B * 0.20f, B * 0.04f), pn * Quaternion.Euler(-26f, 0f, 0f));
@@ -134,22 +134,22 @@ namespace ResonanceCore
             hullB.Tube(1, At(domeX + B * 0.46f, 0f, 0f), At(domeX + B * 1.55f, 0f, 0f), Mathf.Max(0.060f, B * 0.018f), seg: 5);
             // All hull, glow and truss parts so far are combined into one mesh and one part. The
             // radar, screens and holo rings are then attached under this part.
-            GameObject tc2 = MakePart(root, "data-core-" + planetId, hullB.ToMesh("resonance-core-" + planetId));
+            GameObject corePart = MakePart(root, "data-core-" + planetId, hullB.ToMesh("resonance-core-" + planetId));
             // 全息雷达（穹顶座上）
             MeshBuilder radB = new MeshBuilder();
             // The radar is built around the origin so it can be positioned and turned as its own
             // GameObject. Its four arms are 90° apart and each is centred 0.20B out with length
             // 0.40B, so each spans from the hub to the 0.40B ring.
             radB.TorusAt(2, Vector3.zero, B * 0.40f, Mathf.Max(0.05f, B * 0.010f), 0f, 0f, Mathf.PI * 2f, segV: 5);
-            for (int p9 = 0; p9 < 4; p9++)
+            for (int arm = 0; arm < 4; arm++)
             {
-                Quaternion qa = Quaternion.Euler(0f, p9 * 90f, 0f); radB.Box(2, qa * new Vector3(0f, 0f, B * 0.20f), new Vector3(B * 0.06f, B * 0.030f, B * 0.40f), qa);
+                Quaternion qa = Quaternion.Euler(0f, arm * 90f, 0f); radB.Box(2, qa * new Vector3(0f, 0f, B * 0.20f), new Vector3(B * 0.06f, B * 0.030f, B * 0.40f), qa);
             }
             radB.Sphere(1, Vector3.zero, Mathf.Max(0.14f, B * 0.034f), latSeg: 4, lonSeg: 8);
             GameObject rad = new GameObject("data-radar-" + planetId);
             // The radar is placed 0.2B above the shaft top, near the top face of the dome base.
             // Its base rotation is ruRot, the same value Build stores as CoreRadarBase.
-            rad.layer = root.gameObject.layer; rad.transform.SetParent(tc2.transform, false); rad.transform.localPosition = At(domeX + B * 0.2f, 0f, 0f); rad.transform.localRotation = ruRot;
+            rad.layer = root.gameObject.layer; rad.transform.SetParent(corePart.transform, false); rad.transform.localPosition = At(domeX + B * 0.2f, 0f, 0f); rad.transform.localRotation = ruRot;
             rad.AddComponent<MeshFilter>().sharedMesh = radB.ToMesh("resonance-radar-" + planetId);
             MeshRenderer rr = rad.AddComponent<MeshRenderer>();
             Material radM = MakeFade("resonance-radar", new Color(0.62f, 0.95f, 1.00f, 1.00f), 2990);
@@ -176,7 +176,7 @@ namespace ResonanceCore
             }
             // 屏板挂在主塔层级下。
             GameObject panHost = new GameObject("data-screen-" + planetId) { layer = root.gameObject.layer };
-            panHost.transform.SetParent(tc2.transform, false);
+            panHost.transform.SetParent(corePart.transform, false);
             panHost.transform.localPosition = Vector3.zero;
             panHost.AddComponent<MeshFilter>().sharedMesh = panB.ToMesh("resonance-screen-" + planetId);
             // screenMat is also handed to the caller as an out value, so changes the caller makes
@@ -198,7 +198,7 @@ namespace ResonanceCore
             holos = new Transform[3];
             // hroot sits at 0.66 of the shaft height with rotation ruRot, and the holo children
             // sit at its origin.
-            GameObject hroot = new GameObject("holo-root-" + planetId); hroot.layer = root.gameObject.layer; hroot.transform.SetParent(tc2.transform, false); hroot.transform.localPosition = At(structureSx + structureSy * 0.66f, 0f, 0f); hroot.transform.localRotation = ruRot;
+            GameObject hroot = new GameObject("holo-root-" + planetId); hroot.layer = root.gameObject.layer; hroot.transform.SetParent(corePart.transform, false); hroot.transform.localPosition = At(structureSx + structureSy * 0.66f, 0f, 0f); hroot.transform.localRotation = ruRot;
             for (int h = 0; h < 3; h++)
             {
                 // The three holo children share hmesh, but each gets its own Transform and its own
@@ -214,7 +214,7 @@ namespace ResonanceCore
             }
             // The logged height is the shaft height plus 1.6B. With B = 10 that is 34 + 16 = 50.0.
             Plugin.Log.LogInfo("[空间站] 行星 " + planetId + " 数据管理中心已生成: 塔高 " + (structureSy + B * 1.6f).ToString("0.0") + " m · 三层观景台 · 8 面屏 · 3 全息环");
-            return tc2;
+            return corePart;
         }
 
         // 数据屏贴图：栅格横线 + K 线矩形柱 + 数据曲线（程序化生成、单例）。

@@ -114,16 +114,16 @@ namespace ResonanceCore {
                 b.Box(1, far + Vector3.up * (cbw * 0.09f), new Vector3(cbw * 0.10f, cbw * 0.03f, cbw * 0.10f), Quaternion.identity);
             }
             // Raised dock mast.
-            Vector3 dockShieldX5 = p + new Vector3(cbw * 0.34f, cbw * 0.46f, 0f);
+            Vector3 dockMastBase = p + new Vector3(cbw * 0.34f, cbw * 0.46f, 0f);
             // The mast leans outward from above the +x cabinet: base (0.34, 0.46) to anchor (0.60,
             // 1.12) relative to p with len = 1.
-            Vector3 shieldX5Anchor = dockShieldX5 + new Vector3(cbw * 0.26f, cbw * 0.66f, 0f);
-            b.Tube(2, dockShieldX5, shieldX5Anchor, cbw * 0.04f, 6);
+            Vector3 dockMastTop = dockMastBase + new Vector3(cbw * 0.26f, cbw * 0.66f, 0f);
+            b.Tube(2, dockMastBase, dockMastTop, cbw * 0.04f, 6);
             // Euler(90,0,0) tilts the ring 90° about x; the sphere and cube stack on the same
             // anchor.
-            b.TorusAt(0, shieldX5Anchor, cbw * 0.15f, cbw * 0.03f, 0f, 0f, Mathf.PI * 2f, 4, Quaternion.Euler(90f, 0f, 0f));
-            b.Sphere(1, shieldX5Anchor, cbw * 0.075f, 5, 10);
-            b.Box(1, shieldX5Anchor + Vector3.up * (cbw * 0.10f), new Vector3(cbw * 0.06f, cbw * 0.06f, cbw * 0.06f), Quaternion.identity);
+            b.TorusAt(0, dockMastTop, cbw * 0.15f, cbw * 0.03f, 0f, 0f, Mathf.PI * 2f, 4, Quaternion.Euler(90f, 0f, 0f));
+            b.Sphere(1, dockMastTop, cbw * 0.075f, 5, 10);
+            b.Box(1, dockMastTop + Vector3.up * (cbw * 0.10f), new Vector3(cbw * 0.06f, cbw * 0.06f, cbw * 0.06f), Quaternion.identity);
             // Field emitter plate under the core.
             b.Box(1, p + new Vector3(0f, -cbw * 0.44f, 0f), new Vector3(cbw * 0.44f, cbw * 0.05f, cbw * 0.54f), Quaternion.identity);
             // The second plate is 0.03 lower, thinner and wider (0.52 by 0.62 against 0.44 by

@@ -241,8 +241,8 @@ namespace ResonanceCore
             {
                 Vector3 pv = Quaternion.Inverse(e.PlazaRot) * (locS - e.PlazaCenter);
                 // 广场范围：以穹顶中心为准，x/y 各取半边长 + 2 的余量
-                float engC = e.PlazaSize * 0.5f + 2f;
-                if (Mathf.Abs(pv.x) <= engC && Mathf.Abs(pv.y) <= engC) onTop = true;
+                float halfSide = e.PlazaSize * 0.5f + 2f;
+                if (Mathf.Abs(pv.x) <= halfSide && Mathf.Abs(pv.y) <= halfSide) onTop = true;
             }
             // Deck test: within 3 units of DeckR radially and within 0.9 × BandW above or below
             // the ring plane.

@@ -237,9 +237,9 @@ namespace ResonanceCore
             // killed and built again below.
             if (Entries.TryGetValue(planetId, out var existing))
             {
-                var curData0 = PlanetById(planetId);
-                if (existing.Root != null && curData0 != null && curData0.gameObject != null
-                    && existing.Parent == curData0.gameObject.transform)
+                var planet = PlanetById(planetId);
+                if (existing.Root != null && planet != null && planet.gameObject != null
+                    && existing.Parent == planet.gameObject.transform)
                 {
                     if (!existing.Root.activeSelf) existing.Root.SetActive(true);
                     return existing;

@@ -378,12 +378,12 @@ namespace ResonanceCore
             }
             int groupCount = gi - 1;
             // Index i + 1 matches each vein's new id, and index 0 stays unused.
-            var full10 = new int[veins.Count + 1];   // 每条矿脉的生长目标储量
+            var growTarget = new int[veins.Count + 1];   // 每条矿脉的生长目标储量
             for (int i = 0; i < veins.Count; i++)
             {
                 var v = veins[i];
                 int given = Mathf.Clamp(v.amount, 1, C.VeinRegenCap);   // 储量上限 8 亿
-                full10[i + 1] = given;
+                growTarget[i + 1] = given;
                 // A generated amount of 500000 starts at 500 and grows toward 500000; any amount
                 // under 1000 truncates to 0 and is raised to 1.
                 v.amount = Mathf.Max(1, (int)(given * C.GrowSeedPct));  // 先只放 1/1000，其余靠生长补足
@@ -441,18 +441,18 @@ namespace ResonanceCore
 
             // Fills each slot's vein count and target amount from the veins actually written,
             // which rolledText prints in the log line below.
-            FillGrown(roll, veins, full10);
+            FillGrown(roll, veins, growTarget);
             // Regeneration counters are reset, and growth restarts at time 0 with the tier's
-            // duration; GrowTarget holds full10, indexed by new vein id.
+            // duration; GrowTarget holds growTarget, indexed by new vein id.
             info.RegenAddedTotal = 0; info.RegenAcc = 0; info.RegenLogAcc = 0; info.VeinSynced = true;
             info.RerollCount++; info.LastRoll = roll.Summary; info.LastRollGrade = roll.Stars; info.LastRollTier = roll.Tier;
-            info.GrowTarget = full10;
+            info.GrowTarget = growTarget;
             info.GrowT = 0f; info.GrowDur = C.TierGrowSeconds[Mathf.Clamp(roll.Tier, 1, 6)];
             info.GrowLastSum = 0;
             RefreshStats(f, info);
             RefreshPlanetDetailUI(planet);
             int miners = CountMiners(f);
-            Plugin.Log.LogInfo("[重构] 行星 " + planet.id.ToString() + " 完成: " + rolledText(roll) + " · 矿脉 " + veins.Count.ToString() + " 条 / " + groupCount.ToString() + " 组 · 目标储量 " + CoreLogic.Short(TargetSum(full10)) + " · 生长 " + info.GrowDur.ToString("0") + " 秒" + (dropped > 0 ? " · 剔除压在建筑上的点 " + dropped.ToString() : "") + (lone > 0 ? " · 无组点 " + lone.ToString() : "") + (miners > 0 ? " · 本星 " + miners.ToString() + " 台矿机失去矿脉" : ""));
+            Plugin.Log.LogInfo("[重构] 行星 " + planet.id.ToString() + " 完成: " + rolledText(roll) + " · 矿脉 " + veins.Count.ToString() + " 条 / " + groupCount.ToString() + " 组 · 目标储量 " + CoreLogic.Short(TargetSum(growTarget)) + " · 生长 " + info.GrowDur.ToString("0") + " 秒" + (dropped > 0 ? " · 剔除压在建筑上的点 " + dropped.ToString() : "") + (lone > 0 ? " · 无组点 " + lone.ToString() : "") + (miners > 0 ? " · 本星 " + miners.ToString() + " 台矿机失去矿脉" : ""));
             return true;
         }
 
