@@ -754,7 +754,7 @@ namespace ResonanceCore
             info.StationT -= dt;
             if (info.StationT > 0f) return;                 // 节流
             info.StationT = 1f;
-            UnityEngine.Vector3 localPos; UnityEngine.Quaternion localRot;
+            Vector3 localPos; Quaternion localRot;
             if (!OrbitalRing.GetStationSite(info.PlanetId, out localPos, out localRot))
             {
                 WarnOnce("site" + info.PlanetId, "[枢纽] 行星 " + info.PlanetId + " 的广场还没生成，等环体动画就绪后再部署物流站");

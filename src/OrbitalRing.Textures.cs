@@ -410,32 +410,32 @@ namespace ResonanceCore {
             /// Appends four vertices that all share normal n and UVs spanning 0..uScale and
             /// 0..vScale, then adds two triangles to the index list of submesh mat.
             /// </summary>
-            private void Quad(int mat, UnityEngine.Vector3 a, UnityEngine.Vector3 c, UnityEngine.Vector3 d, UnityEngine.Vector3 e, UnityEngine.Vector3 n, float uScale, float vScale) {
+            private void Quad(int mat, Vector3 a, Vector3 c, Vector3 d, Vector3 e, Vector3 n, float uScale, float vScale) {
                 // An out-of-range material index is clamped to the first or last submesh list, so
                 // a bad index reuses a neighbouring material.
                 if (mat < 0) mat = 0; if (mat >= _t.Length) mat = _t.Length - 1;
                 int b = _v.Count; _v.Add(a); _v.Add(c); _v.Add(d); _v.Add(e);
                 for (int i = 0; i < 4; i++) _n.Add(n);
-                _uv.Add(new UnityEngine.Vector2(0, 0)); _uv.Add(new UnityEngine.Vector2(uScale, 0)); _uv.Add(new UnityEngine.Vector2(uScale, vScale)); _uv.Add(new UnityEngine.Vector2(0, vScale));
+                _uv.Add(new Vector2(0, 0)); _uv.Add(new Vector2(uScale, 0)); _uv.Add(new Vector2(uScale, vScale)); _uv.Add(new Vector2(0, vScale));
                 // If the winding normal of a, c, d points away from n, both triangles are emitted
                 // in reverse order. Callers can therefore pass corners in either rotation and the
                 // faces still look toward n.
-                var t = _t[mat]; bool flip = UnityEngine.Vector3.Dot(UnityEngine.Vector3.Cross(c - a, d - a), n) < 0f;
+                var t = _t[mat]; bool flip = Vector3.Dot(Vector3.Cross(c - a, d - a), n) < 0f;
                 if (!flip) { t.Add(b); t.Add(b + 1); t.Add(b + 2); t.Add(b); t.Add(b + 2); t.Add(b + 3); }
                 else { t.Add(b); t.Add(b + 2); t.Add(b + 1); t.Add(b); t.Add(b + 3); t.Add(b + 2); }
             }
-            private void QuadAuto(int mat, UnityEngine.Vector3 a, UnityEngine.Vector3 c, UnityEngine.Vector3 d, UnityEngine.Vector3 e, UnityEngine.Vector3 n) {
+            private void QuadAuto(int mat, Vector3 a, Vector3 c, Vector3 d, Vector3 e, Vector3 n) {
                 // 每一条边按实际长度做平铺
                 float uS = UnityEngine.Mathf.Max(0.05f, (c - a).magnitude / Tile), vS = UnityEngine.Mathf.Max(0.05f, (e - a).magnitude / Tile);
                 Quad(mat, a, c, d, e, n, uS, vS);
             }
 
-            public void Box(int mat, UnityEngine.Vector3 center, UnityEngine.Vector3 size, UnityEngine.Quaternion rot) {
-                var h = size * 0.5f; var p = new UnityEngine.Vector3[8];
+            public void Box(int mat, Vector3 center, Vector3 size, Quaternion rot) {
+                var h = size * 0.5f; var p = new Vector3[8];
                 // Bits of i choose the corner: bit 0 picks ±x, bit 1 ±y, bit 2 ±z. For example,
                 // p[3] is (+x,+y,-z); the offset is rotated and then moved to center.
-                for (int i = 0; i < 8; i++) { var o = new UnityEngine.Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z); p[i] = center + rot * o; }
-                var X = rot * UnityEngine.Vector3.right; var Y = rot * UnityEngine.Vector3.up; var Z = rot * UnityEngine.Vector3.forward;
+                for (int i = 0; i < 8; i++) { var o = new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z); p[i] = center + rot * o; }
+                var X = rot * Vector3.right; var Y = rot * Vector3.up; var Z = rot * Vector3.forward;
                 // Six flat faces with their own vertices and one normal each, so edges render
                 // hard; QuadAuto corrects the winding from the normal given.
                 QuadAuto(mat, p[0], p[1], p[3], p[2], -Z);   // 前
@@ -446,12 +446,12 @@ namespace ResonanceCore {
                 QuadAuto(mat, p[1], p[5], p[7], p[3], Y);    // 上
             }
             // 环 (major=环半径, tube=截面半径, minorSeg=截面边数)
-            public void Torus(int mat, float major, float tube, float yOffset, float a0, float a1, int minorSeg, UnityEngine.Quaternion? extra = null) {
-                TorusAt(mat, UnityEngine.Vector3.zero, major, tube, yOffset, a0, a1, minorSeg, extra);
+            public void Torus(int mat, float major, float tube, float yOffset, float a0, float a1, int minorSeg, Quaternion? extra = null) {
+                TorusAt(mat, Vector3.zero, major, tube, yOffset, a0, a1, minorSeg, extra);
             }
             // 环心可偏移
-            public void TorusAt(int mat, UnityEngine.Vector3 center, float major, float tube, float yOffset, float a0, float a1, int segV, UnityEngine.Quaternion? normalOverride = null) {
-                var rot = normalOverride ?? UnityEngine.Quaternion.identity;
+            public void TorusAt(int mat, Vector3 center, float major, float tube, float yOffset, float a0, float a1, int segV, Quaternion? normalOverride = null) {
+                var rot = normalOverride ?? Quaternion.identity;
                 // Segment count scales with the swept angle at 144 per full turn (a quarter turn
                 // gives 36), and is never below 4, even for tiny arcs.
                 int majorSeg = UnityEngine.Mathf.Max(4, UnityEngine.Mathf.CeilToInt((a1 - a0) / (UnityEngine.Mathf.PI * 2f) * 144f));
@@ -470,29 +470,29 @@ namespace ResonanceCore {
                     }
                 }
             }
-            private static UnityEngine.Vector3 TorusP(float major, float tube, float u, float v, float y, UnityEngine.Quaternion rot) {
+            private static Vector3 TorusP(float major, float tube, float u, float v, float y, Quaternion rot) {
                 float cu = UnityEngine.Mathf.Cos(u), su = UnityEngine.Mathf.Sin(u), cv = UnityEngine.Mathf.Cos(v), sv = UnityEngine.Mathf.Sin(v);
                 float rr = major + tube * cv;
                 // The rotation applies to the offset from the local origin, yOffset included,
                 // before center is added by the caller, so center itself is never rotated.
-                return rot * new UnityEngine.Vector3(cu * rr, y + tube * sv, su * rr);
+                return rot * new Vector3(cu * rr, y + tube * sv, su * rr);
             }
-            private static UnityEngine.Vector3 TorusN(float u, float v, UnityEngine.Quaternion rot) {
+            private static Vector3 TorusN(float u, float v, Quaternion rot) {
                 // Unit direction from the tube's centre circle to the surface point, independent
                 // of the two radii, then rotated like the positions.
-                return rot * new UnityEngine.Vector3(UnityEngine.Mathf.Cos(u) * UnityEngine.Mathf.Cos(v), UnityEngine.Mathf.Sin(v), UnityEngine.Mathf.Sin(u) * UnityEngine.Mathf.Cos(v));
+                return rot * new Vector3(UnityEngine.Mathf.Cos(u) * UnityEngine.Mathf.Cos(v), UnityEngine.Mathf.Sin(v), UnityEngine.Mathf.Sin(u) * UnityEngine.Mathf.Cos(v));
             }
             // 环形厚片 (内半径 0 = 实心圆柱)
-            public void Annulus(int mat, UnityEngine.Vector3 center, UnityEngine.Quaternion rot, float rIn, float rOut, float thick, int seg) {
+            public void Annulus(int mat, Vector3 center, Quaternion rot, float rIn, float rOut, float thick, int seg) {
                 // Guards keep the shape valid: at least 8 segments, outer radius at least 0.05,
                 // and inner radius held between 0 and 0.02 below the outer one.
                 seg = UnityEngine.Mathf.Max(8, seg); rOut = UnityEngine.Mathf.Max(0.05f, rOut); rIn = UnityEngine.Mathf.Clamp(rIn, 0f, UnityEngine.Mathf.Max(0f, rOut - 0.02f));
                 float hh = UnityEngine.Mathf.Max(0.01f, thick) * 0.5f;
-                var n = rot * UnityEngine.Vector3.up;
+                var n = rot * Vector3.up;
                 for (int i = 0; i < seg; i++) {
                     float a0 = UnityEngine.Mathf.PI * 2f * i / seg, a1 = UnityEngine.Mathf.PI * 2f * (i + 1) / seg;
-                    var d0 = new UnityEngine.Vector3(UnityEngine.Mathf.Cos(a0), 0, UnityEngine.Mathf.Sin(a0));
-                    var d1 = new UnityEngine.Vector3(UnityEngine.Mathf.Cos(a1), 0, UnityEngine.Mathf.Sin(a1));
+                    var d0 = new Vector3(UnityEngine.Mathf.Cos(a0), 0, UnityEngine.Mathf.Sin(a0));
+                    var d1 = new Vector3(UnityEngine.Mathf.Cos(a1), 0, UnityEngine.Mathf.Sin(a1));
                     // The side normal uses the segment's middle angle, so each outer or inner wall
                     // segment is flat-shaded.
                     var an = rot * (d0 + d1).normalized;
@@ -518,15 +518,15 @@ namespace ResonanceCore {
                 }
             }
             // 竖直平板幕帘
-            public void Curtain(int mat, UnityEngine.Vector3 bottom, UnityEngine.Quaternion rot, float width, float height, float uRep) {
+            public void Curtain(int mat, Vector3 bottom, Quaternion rot, float width, float height, float uRep) {
                 // The panel is centred on bottom along the rotated right axis, rises along the
                 // rotated up axis and faces rot*back.
-                var axis = rot * UnityEngine.Vector3.right; var up = rot * UnityEngine.Vector3.up;
+                var axis = rot * Vector3.right; var up = rot * Vector3.up;
                 var a = bottom - axis * (width * 0.5f); var b = bottom + axis * (width * 0.5f);
                 var c = b + up * height; var d = a + up * height;
                 // U repeats uRep times across the width, with a floor of 0.05, while V spans the
                 // full height once regardless of height.
-                Quad(mat, a, b, c, d, rot * UnityEngine.Vector3.back, Mathf.Max(0.05f, uRep), 1f);
+                Quad(mat, a, b, c, d, rot * Vector3.back, Mathf.Max(0.05f, uRep), 1f);
             }
         }
     }

@@ -440,7 +440,7 @@ namespace ResonanceCore
             try { planet.SummarizeVeinGroups(); } catch { }
 
             // Fills each slot's vein count and target amount from the veins actually written,
-            // which rolledText prints in the log line below.
+            // which RolledText prints in the log line below.
             FillGrown(roll, veins, growTarget);
             // Regeneration counters are reset, and growth restarts at time 0 with the tier's
             // duration; GrowTarget holds growTarget, indexed by new vein id.
@@ -452,7 +452,7 @@ namespace ResonanceCore
             RefreshStats(f, info);
             RefreshPlanetDetailUI(planet);
             int miners = CountMiners(f);
-            Plugin.Log.LogInfo("[重构] 行星 " + planet.id.ToString() + " 完成: " + rolledText(roll) + " · 矿脉 " + veins.Count.ToString() + " 条 / " + groupCount.ToString() + " 组 · 目标储量 " + CoreLogic.Short(TargetSum(growTarget)) + " · 生长 " + info.GrowDur.ToString("0") + " 秒" + (dropped > 0 ? " · 剔除压在建筑上的点 " + dropped.ToString() : "") + (lone > 0 ? " · 无组点 " + lone.ToString() : "") + (miners > 0 ? " · 本星 " + miners.ToString() + " 台矿机失去矿脉" : ""));
+            Plugin.Log.LogInfo("[重构] 行星 " + planet.id.ToString() + " 完成: " + RolledText(roll) + " · 矿脉 " + veins.Count.ToString() + " 条 / " + groupCount.ToString() + " 组 · 目标储量 " + CoreLogic.Short(TargetSum(growTarget)) + " · 生长 " + info.GrowDur.ToString("0") + " 秒" + (dropped > 0 ? " · 剔除压在建筑上的点 " + dropped.ToString() : "") + (lone > 0 ? " · 无组点 " + lone.ToString() : "") + (miners > 0 ? " · 本星 " + miners.ToString() + " 台矿机失去矿脉" : ""));
             return true;
         }
 
@@ -470,7 +470,7 @@ namespace ResonanceCore
         /// <summary>
         /// Builds one "name clusters/veins" part per slot for the log, joined by " · ".
         /// </summary>
-        private static string rolledText(RollResult r)
+        private static string RolledText(RollResult r)
         {
             var sb = new System.Text.StringBuilder();
             for (int i = 0; i < r.Slots.Count; i++)
