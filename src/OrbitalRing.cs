@@ -12,22 +12,12 @@ using UnityEngine;
 namespace ResonanceCore
 {
     /// <summary>
-    /// 恒星上的世界奇观 —— 取材【维多利亚空间站】，由「环」长成一座
-    /// 顶天立地的太空电梯（spaceelevator）。
-    ///
-    /// 施工随充能进度推进（沿恒星赤道轨道一段段装配，弥合处闪白）；
-    /// 竣工后：环体周向连续巡游一列亮橙摄像头脉冲（定向环，切向光带，滤波发光）；
-    /// 环心两侧对称长出塔体与深红中环，另一对长出同心酸性绿柱（内含上行/下行灯格追逐）；
-    /// 环体两侧各一条锥面天梯，向各自轴向无限延伸；顶端是冒着白雾的蜂巢状方舟站
-    /// （有人值守，球形外壳可开合；头顶有舱门湖、舱门外飞着账房无人机；基座常亮面向行星）。
-    ///
-    /// 铁律：车/层/光/站/启动装置一律【叶子材质】承载（第二构件：_TargetColor 相位色场
-    /// + _State(x)）；几何构件（环体/塔/方舟几何/云团）禁止写 _State。
-    /// 不使用任何 StarMesh 网格（环境青 = 实景特效赛道规范）。
+    /// 点火行星的轨道环：施工阶段由无人机沿环逐段装配（弥合处焊光闪白）；
+    /// 建成后带甲板、广场、物流枢纽、数据塔、巡游车、光脉冲、能量喷口与护盾特效，全部为程序化几何。
     /// </summary>
     internal static partial class OrbitalRing
     {
-        // —— 取材顶层规范的独立材料集（mat0=舰体/mat1=光层/mat2=结构件/mat3=太阳能板/mat4=粒子特效/mat5=甲板喷漆，顺序即材质球）——
+        // —— 环体材质集（mat0=舰体/mat1=光层/mat2=结构件/mat3=太阳能板/mat4=粒子特效/mat5=甲板喷漆，顺序即材质球）——
         private const int MAT_HULL = 0, MAT_GLOW = 1, MAT_TRUSS = 2, MAT_SOLAR = 3, MAT_FX = 4, MAT_DECK = 5;
         /// <summary>
         /// Shared by every ring instance: PulseGlow and PulseFx recolour _glow and _fx, so all
@@ -43,7 +33,7 @@ namespace ResonanceCore
         private static float[] _panelH;  // 太阳能板「所有节长度脊线」包络（碰撞末端取 min 防飞出板边）
 
         // —— 自转（一次性令其自转，每帧仅 1 个 localRotation 赋值；车/云都挂在其下，零额外开销）——
-        // 轨道环当作圆形平面（水平铺对半径绕自身法线自转）；电梯两侧临地面，绕轴缓旋即可
+        // 轨道环当作圆形平面，根节点按 TiltX / TiltZ 倾斜，spin 子节点绕自身法线自转
         private const float TiltX = 21f, TiltZ = 6f;
         /// <summary>
         /// At 2.2°/s one full turn takes about 164 s (360 / 2.2); the same per-frame delta is
@@ -56,18 +46,18 @@ namespace ResonanceCore
         private const float CarDegPerSec = 9f;      // 车巡游角速度（°/秒）
         // 施工分段：24 环形段；蓝建机器人沿轨顺序装配 → 收工
         private const int ChunkCount = 24;
-        private const int BandSeg = 192;            // 带体/电梯栅格角分辨率
+        private const int BandSeg = 192;            // 环带栅格角分辨率
         private static Texture2D _screenTex;           // 3 列 × 每列竖向刷写，整体像向上火箭射出（UV v 偏移）
-        // 殖民地无人机：轨道机器人负责最后约 10% 收尾-充能与屏蔽阶段（竣工改由环上的摄像无人机巡检）
+        // 施工无人机：组装轨道环与覆盖护盾两个阶段在轨作业
         private const int DroneCount = 4;
 
-        // —— 船体气动：每根伸展臂 = 沿天梯轨的圆锥船体 + 两侧机翼 + 翼尖襟翼 + 两侧舷灯 + 主尾发动机口 ——
+        // —— 能量喷口：环带上等角分布，喷嘴与喷口特效同角 ——
         private const int VentCount = 8;
 
-        // —— 穹顶不闭合甜甜圈：高呈半圆的碗形几何，外极点(b=N) 与内极点(b=0) 是两个隔离的扁球丁/孔 ——
+        // —— 球核六角面板：每张贴图横向 7 格、纵向 8 行 ——
         private const int HubHexNX = 7, HubHexNY = 8;
 
-        // —— 焊接特效材质：轨道电熔束 + 带 modshader 绑定（_EffectStrength → _FillAmount）的星体提示箭头 ——
+        // —— 加色特效材质：焊接光、焊接射流、轨迹引导光 ——
         private static Material _weldMat, _beamMat, _guideMat;
 
         /// <summary>供 StarFxHost 锚定：<b>环心</b>（roots 上下亮区/奶白喷发的锚 —— 底下是环、顶上是中环拱门）。</summary>
