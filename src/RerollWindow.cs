@@ -1211,10 +1211,10 @@ namespace ResonanceCore
                 _grown.text = "";
             }
 
-            _rules.text = "· 抽取扣 黑雾矩阵：第 1 次 " + 2500.ToString("N0") + "，每次 +" + 2500.ToString("N0") + "（" + 2500.ToString("N0") + " / " + 5000.ToString("N0") + " / " + 7500.ToString("N0") + " …，不封顶）\n"
-                + "· 确认重构扣 物质重组器：第 1 次 " + 2500.ToString("N0") + "，每次 +" + 2500.ToString("N0") + "（" + 2500.ToString("N0") + " / " + 5000.ToString("N0") + " / " + 7500.ToString("N0") + " …，不封顶）；落地成功才扣，并重掷本星矿脉（抽签不改星球）\n"
-                + "· 一次掷 4~6 种矿，前两格保底常见矿 · 档位越高稀有矿权重越高 · 连抽 " + 10 + " 次必出极稀有";
-            _foot.text = "v0.14.14　·　矿脉重构走原版 PlanetAlgorithm.GenerateVeins";
+            _rules.text = "· 抽取扣 黑雾矩阵：第 1 次 " + C.RerollFogStep.ToString("N0") + "，每次 +" + C.RerollFogStep.ToString("N0") + "（" + C.RerollFogStep.ToString("N0") + " / " + (C.RerollFogStep * 2).ToString("N0") + " / " + (C.RerollFogStep * 3).ToString("N0") + " …，不封顶）\n"
+                + "· 确认重构扣 物质重组器：第 1 次 " + C.RerollRecombinerStep.ToString("N0") + "，每次 +" + C.RerollRecombinerStep.ToString("N0") + "（" + C.RerollRecombinerStep.ToString("N0") + " / " + (C.RerollRecombinerStep * 2).ToString("N0") + " / " + (C.RerollRecombinerStep * 3).ToString("N0") + " …，不封顶）；落地成功才扣，并重掷本星矿脉（抽签不改星球）\n"
+                + "· 一次掷 4~6 种矿，前两格保底常见矿 · 档位越高稀有矿权重越高 · 连抽 " + C.RerollPityEpic + " 次必出极稀有";
+            _foot.text = "v" + C.Version + "　·　矿脉重构走原版 PlanetAlgorithm.GenerateVeins";
             // Expiry is checked only here, so a toast stays up past 240 frames until something
             // calls Refresh again.
             if (_toast != null && Time.frameCount - _toastFrame > 240)
