@@ -1042,7 +1042,7 @@ namespace ResonanceCore
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
             hint.lineSpacing = 1.45f;
 
-            CoreUI.Label(mask, "dVer", "v0.14.14", 0f, 680f, mw, 22f, 11, CoreUI.FaintColor, TextAnchor.MiddleCenter);
+            CoreUI.Label(mask, "dVer", "v" + C.Version, 0f, 680f, mw, 22f, 11, CoreUI.FaintColor, TextAnchor.MiddleCenter);
 
             _disableMask = mask.gameObject;
             // Starts hidden. Refresh shows it whenever CoreLogic.FeatureDisabled is true.
