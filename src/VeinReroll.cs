@@ -443,7 +443,7 @@ namespace ResonanceCore
             // which RolledText prints in the log line below.
             FillGrown(roll, veins, growTarget);
             // Regeneration counters are reset, and growth restarts at time 0 with the tier's
-            // duration; GrowTarget holds growTarget, indexed by new vein id.
+            // duration; GrowTarget holds these targets, indexed by new vein id.
             info.RegenAddedTotal = 0; info.RegenAcc = 0; info.RegenLogAcc = 0; info.VeinSynced = true;
             info.RerollCount++; info.LastRoll = roll.Summary; info.LastRollGrade = roll.Stars; info.LastRollTier = roll.Tier;
             info.GrowTarget = growTarget;
